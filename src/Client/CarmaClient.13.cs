@@ -1,0 +1,42 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Data.Common;
+using System.Text.Json;
+using Briraria.Carma.Cryptography.Client.Converters;
+using Briraria.Carma.Cryptography.Application;
+using Briraria.Carma.DigitalSignature;
+using Briraria.Carma.Shared.Enums;
+using System.Xml.Serialization;
+using System.IO.Pipes;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+
+namespace Briraria.Carma.Cryptography.Client
+{
+    public partial class CarmaClient : CarmaClientBase
+    {
+        public async Task<CertInfo[]> GetCertsInfoAsync(string[] certIds, bool checkValidity, CancellationToken token)
+        {
+            dynamic obj = GetRequestObj(caMode.mode_getcertinfo2multy);
+            obj.senderCertId = string.Join(";", certIds);
+            obj.needExtraction = checkValidity;
+
+            var response = await RequestJsonAsync(obj, token).ConfigureAwait(false);
+            object[] certInfosElements = JsonSerializer.Deserialize<object[]>(response.GetProperty("certInfos").GetRawText());
+            var lst = new List<CertInfo>();
+            try
+            {
+                foreach(var certInfoElement in certInfosElements)
+                {
+                    var infoElement = SJsonConverter.ToDictionaryRecursive((JsonElement)certInfoElement);
+                    var certInfo = CertInfo.ParseDictionary(infoElement);
+                    lst.Add(certInfo);
+                }
+            }
+            catch (InvalidOperationException) { } //расшифровка падает иногда с ошибкой, но всю информацию мы все равно собираем - доберем таким образом
+            catch (NeedCertException) { }
+            return lst.ToArray();
+        }
+    }
+}
