@@ -95,11 +95,7 @@ namespace Briraria.Carma.Cryptography.Client
 
         public async Task<Stream> DecryptStreamAsync(Stream dataStream, byte[] secret, CancellationToken token) {
 
-            /// Get request object
-            dynamic request = GetRequestObjStream(caMode.mode_streamdecsecret);
-
-            Stream stream = await RequestJsonStreamOutputStreamAsync(request, dataStream, token).ConfigureAwait(false);
-            return stream;
+            return await DecryptStreamSimpleAsync(dataStream, secret, token).ConfigureAwait(false);
         }
     }
 }

@@ -7,12 +7,10 @@ using System.Net.Http;
 using System.Threading;
 
 using Briraria.Carma.Cryptography.Client.Helpers;
-using Briraria.Carma.Cryptography.Client.WebClient;
 using Briraria.Carma.Cryptography.Common;
 
 using Microsoft.CSharp.RuntimeBinder;
 using System.Threading.Tasks;
-using Briraria.Carma.Cryptography.Helpers;
 
 
 
@@ -100,11 +98,7 @@ namespace Briraria.Carma.Cryptography.Client
         /// <returns>The names found at the address.</returns>
         public async Task<string[]> namesFromAddressAsync(CarmaStoreNameAddress storeAddress, CancellationToken token)
         {
-            this.Connect(storeAddress.CarmaStore);
-
-            string result = this.NamesFromAddress(storeAddress.PublicKey, storeAddress.ShardAddress.ChainAddress, storeAddress.ShardAddress.ShardPath);
-
-            return await Task.FromResult(result.Split('/'));
+            return await EnumCertificatesAsync(storeAddress, token).ConfigureAwait(false);
         }
 
         #endregion

@@ -4,7 +4,6 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Briraria.Carma.Cryptography.Client.Models;
 
 #region CARMA_CLIENT
 

@@ -75,12 +75,13 @@ namespace Briraria.Carma.Cryptography.Client
 		{
 			dynamic request = GetRequestObj(caMode.mode_sign_pack);
 
-			if (certInclude != CertInclude.none)
+			if (certInclude != CertInclude.No)
 			{
+				request.attrib = new System.Dynamic.ExpandoObject();
 				request.attrib.include_chain = certInclude switch
 				{
 					CertInclude.endUser => 2,
-					CertInclude.whole => 1,
+					CertInclude.FullChain => 1,
 					_ => 0
 				};
 				//0 -нет.
@@ -94,7 +95,7 @@ namespace Briraria.Carma.Cryptography.Client
 			}
 
 			request.uri = uri;
-			return await RequestBinAsync(_httpClient, request, data, token).ConfigureAwait(false);
+			return await RequestJsonStreamOutputStreamAsync(request, data, token).ConfigureAwait(false);
 
 		}
 	}

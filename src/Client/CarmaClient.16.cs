@@ -6,7 +6,6 @@ using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
-using CarmaClientRest;
 
 namespace Briraria.Carma.Cryptography.Client
 {
@@ -54,8 +53,10 @@ namespace Briraria.Carma.Cryptography.Client
             request.isAttached = false;
             request.hashAlg = hashAlg;
             request.senderCertId = certId;
+            request.sendSignData = Convert.ToBase64String(signature);
             // request
-            return await RequestJsonStreamInputStreamAsync(request, data, signature, token).ConfigureAwait(false);
+            var response = await RequestJsonStreamAsync(request, data, token).ConfigureAwait(false);
+            return VerifyResult.ParseDictionary(Converters.SJsonConverter.ToDictionaryRecursive((System.Text.Json.JsonElement)response.GetProperty("verifyResult")));
         }
     }
 }

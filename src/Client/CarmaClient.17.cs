@@ -18,9 +18,6 @@ using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Briraria.Carma.Cryptography;
 using Briraria.Carma.Cryptography.Client.Converters;
-using Briraria.Carma.Cryptography.Server;
-using Briraria.Carma.Cryptography.Server.Exceptions;
-using Briraria.Carma.Cryptography.Traffic;
 using Microsoft.CSharp.RuntimeBinder;
 
 

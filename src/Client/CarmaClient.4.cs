@@ -6,9 +6,6 @@ using Briraria.Carma.Cryptography.Client.Helpers;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.CSharp.RuntimeBinder;
 using Briraria.Carma.Cryptography.Client.Converters;
-using Briraria.PGP.Cryptography;
-using Briraria.Carma.Cryptography.Models;
-using Base64Url;
 using System.Text.Json;
 
 namespace Briraria.Carma.Cryptography.Client

@@ -1,6 +1,4 @@
 using Briraria.Carma.Cryptography.Client.Converters;
-using Briraria.Carma.EncryptFileCOM;
-using Briraria.Cryptography;
 using System;
 using System.IO;
 using System.Linq;
@@ -151,7 +149,7 @@ namespace Briraria.Carma.Cryptography.Client
             var res = await RequestJsonStreamAsync(req, data, token).ConfigureAwait(false);
 
             return VerifyResult.ParseDictionary(
-                res.GetProperty("verifyResult")
+                ((System.Text.Json.JsonElement)res.GetProperty("verifyResult"))
                 .ToDictionaryRecursive());             
         }
         #endregion

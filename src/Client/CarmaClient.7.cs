@@ -89,7 +89,7 @@ namespace Briraria.Carma.Cryptography.Client
             var requestObj = GetRequestObj(caMode.mode_getcert);
             requestObj.senderCertId = certId;
             dynamic responseObj = RequestJson(requestObj);
-            return Convert.FromBase64String(responseObj.GetProperty("fileData").GetRawText()); 
+            return Convert.FromBase64String(responseObj.GetProperty("fileData").GetString()); 
         }
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace Briraria.Carma.Cryptography.Client
         /// <param name="zip">The zip.</param>
         public void Import(byte[] zip)
         {
-            RequestData<caMode, int> data = new RequestData<caMode, int>(caMode.mode_import,zip.Length);
+            dynamic data = GetRequestObj(caMode.mode_import);
             RequestJsonBin(data, zip);
         }
 

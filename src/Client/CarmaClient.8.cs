@@ -1,6 +1,5 @@
 using System.Text;
 using Briraria.Carma.Cryptography.Client.Converters;
-using Briraria.Carma.Cryptography.Client.Options;
 using System.Text.Json.Nodes;
 using System.Text.Json;
 
@@ -22,7 +21,7 @@ public partial class CarmaClient : CarmaClientBase
     {
         InitString = initStr;
 
-        PingService(throwException: true, out string errorMessage);
+        PingService(checkVersion: true, out string errorMessage);
         if (errorMessage.Length > 0) throw new Exception(errorMessage);
     }
     #endregion

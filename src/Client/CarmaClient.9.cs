@@ -36,7 +36,7 @@ public partial class CarmaClient : CarmaClientBase
     public async Task<Stream> EncryptSymmetricAsync(byte[] data, byte[] secret, CancellationToken token = default)
     {
         return await RequestData(caMode.mode_encSimmetric, 
-            data, secret, noHash, 
+            data, secret,
             null,
             token);
     }
@@ -52,9 +52,16 @@ public partial class CarmaClient : CarmaClientBase
     public async Task<Stream> DecryptSymmetricAsync(byte[] encData, byte[] secret, CancellationToken token = default)
     {
         return await RequestData(caMode.mode_decSimmetric,
-            encData, secret, noHash,
+            encData, secret,
             null,
             token);
     }
 
+
+    private async Task<Stream> RequestData(caMode mode, object data, byte[] secret, object? options, CancellationToken token)
+    {
+        dynamic request = GetRequestObj(mode);
+        request.@params = secret;
+        return await RequestJsonStreamOutputStreamAsync(request, data as Stream ?? new MemoryStream((byte[])data), token);
+    }
 }

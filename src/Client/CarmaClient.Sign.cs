@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Briraria.Carma.Cryptography.Client.Helpers;
-using Briraria.Carma.Cryptography.Client.Microservice.Responses;
 
 namespace Briraria.Carma.Cryptography.Client;
 
@@ -32,6 +31,7 @@ public partial class CarmaClient : CarmaClientBase
         }
 
         reqObj.senderCertId = cert;
+        reqObj.addSigner = addSigner;
 
         if (!string.IsNullOrEmpty(comment))
         {
@@ -78,6 +78,7 @@ public partial class CarmaClient : CarmaClientBase
             }
 
             reqObj.senderCertId = cert;
+            reqObj.addSigner = addSigner;
 
             if (!string.IsNullOrEmpty(comment))
             {
@@ -89,7 +90,7 @@ public partial class CarmaClient : CarmaClientBase
                 reqObj.uri = uri;
             }
 
-            return await RequestJsonStreamOutputStream(reqObj, data, token);
+            return await RequestJsonStreamOutputStreamAsync(reqObj, data, token);
         }).ConfigureAwait(false);
     }
 
@@ -203,7 +204,7 @@ public partial class CarmaClient : CarmaClientBase
             reqObj.attrCert = Convert.ToBase64String(attrCert);
 
 
-            var stream = await RequestJsonStreamOutputStream(reqObj, data, token).ConfigureAwait(false);
+            var stream = await RequestJsonStreamOutputStreamAsync(reqObj, data, token).ConfigureAwait(false);
 
             return stream;
         }

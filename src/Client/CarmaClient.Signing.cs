@@ -20,16 +20,16 @@ namespace Briraria.Carma.Cryptography.Client
         public async Task<SignInfo[]?> DecodeMultiformDataCMS(byte[] signature, Stream? data = null, CancellationToken token = default)
         {
 
-            mul_signarray mul_sign = new()
+            var mul_sign = new
             {
                 signatures = signature,
-                data = data == null ? null : Convert.ToBase64String(data.ReadAllBytes(token))
+                data = data == null ? null : Convert.ToBase64String(Helpers.DataStreamHelper.ReadAllBytes(data))
             };
 
-            dynamic requestObj = GetRequestObj(caMode.mode_decode, false, true);
+            dynamic requestObj = GetRequestObj(caMode.mode_decode, false);
+            requestObj.mul_sign = mul_sign;
 
-            dynamic buffer = await RequestJsonBinStreamOutputDataAsync(requestObj, data, token).ConfigureAwait(false);
-            DeserializeIfNotNull(buffer);
+            dynamic buffer = await RequestJsonBinStreamOutputDataAsync(requestObj, null, token).ConfigureAwait(false);
             
             return buffer == null ? null : JsonSerializer.Deserialize<SignInfo[]>(buffer.GetProperty("result").GetRawText());
         }

@@ -1,5 +1,4 @@
 namespace Briraria.Carma.Cryptography.Client;
-using Briraria.Carma.Cryptography.Client.Http;
 using Briraria.Carma.Cryptography.Client.Helpers;
 
 public partial class CarmaClient : CarmaClientBase
@@ -14,7 +13,7 @@ public partial class CarmaClient : CarmaClientBase
         CryptoGuardsHelper.RequireSecret256(secret, nameof(secret));
 
         // Build request JSON
-        var requestObj = GetRequestObj(caMode.mode_stream_decryptsimple, singleOnly: false);
+        var requestObj = GetRequestObj(caMode.mode_stream_decryptsimple, streamed: false);
         ((IDictionary<string, object?>)requestObj).Add("params", secret);
 
         // Send streaming JSON request
@@ -30,7 +29,7 @@ public partial class CarmaClient : CarmaClientBase
         Stream data,
         CancellationToken token)
     {
-        var requestObj = GetRequestObjStream(caMode.mode_streamdecode);
+        var requestObj = GetRequestObjStream(caMode.mode_streammultyenc);
         requestObj.recipientCertId = recipientCertId;
 
         Stream ioResponseStream = await this.RequestJsonStreamOutputStreamAsync(

@@ -228,7 +228,7 @@ namespace Briraria.Carma.Cryptography.Client
 			}
 		}
 
-		internal ExpandoObject GetRequestObj(caMode mode, bool streamed = false)
+		internal dynamic GetRequestObj(caMode mode, bool streamed = false)
 		{
 			dynamic o = new ExpandoObject();
 
@@ -245,7 +245,7 @@ namespace Briraria.Carma.Cryptography.Client
 
 			return o;
 		}
-		internal ExpandoObject GetRequestObjStream(caMode mode)
+		internal dynamic GetRequestObjStream(caMode mode)
 		{
 			return GetRequestObj(mode, true);
 		}
@@ -258,7 +258,7 @@ namespace Briraria.Carma.Cryptography.Client
 			{
 				using (CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(PingRequestTimeoutMs)))
 				{
-					RequestJson(this, oPing, cts.Token);
+					RequestJson(this, oPing, cts.Token).GetAwaiter().GetResult();
 					if (checkVersion)
 					{
 						CheckVersion();

@@ -38,7 +38,7 @@ public partial class CarmaClient : CarmaClientBase
         request.encryptCertId = certId;
         request.recipientAttrCerts = Convert.ToBase64String(attrCert);
 
-        var result = await RequestJsonStreamOutputStreamAsync(request, true, data, token: token);
+        var result = await RequestJsonStreamOutputStreamAsync(request, data, token);
         return result;
     }
 }

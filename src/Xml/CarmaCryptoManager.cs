@@ -4,6 +4,7 @@
  */
 using System;
 using System.Collections;
+using System.Security.Cryptography.Xml;
 using System.Xml;
 
 namespace Briraria.Carma.Cryptography.Xml;

@@ -55,7 +55,7 @@ namespace Briraria.Carma.Cryptography.Xml
 
             // ExportParameters(false) exports only the public part, so the held parameters never
             // include the private exponent or primes.
-            parameters = (this.certificate.PublicKey.Key as RSACryptoServiceProvider).ExportParameters(false);
+            parameters = (this.certificate.PublicKey.Key as RSA).ExportParameters(false);
         }
         /// <summary>
         /// Получение описание параметров ключа по стандарту XmlDsig
