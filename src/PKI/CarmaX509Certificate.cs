@@ -478,12 +478,16 @@ public class CarmaX509Certificate: CarmaContextObject, IDisposable
             // is built at once.
             issuerCertificate = new CarmaX509Certificate(certInfo.IssuerCert, context);
         }
+        _AddExtensionsToCollection(certInfo.Extensions);
         m_fWasParsed = true;
         m_certInfo = certInfo;
     }
 
     private void _AddExtensionsToCollection(object certExtensionsDict)
     {
+        m_extensionCollection = new X509ExtensionCollection();
+        foreach (var extension in (Client.CertExtension[])certExtensionsDict)
+            m_extensionCollection.Add(new X509Extension(extension.OidValue, extension.RawData, false));
     }
 
     private void _LoadCertificate(byte[] cert, string password = null)
