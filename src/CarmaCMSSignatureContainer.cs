@@ -135,7 +135,7 @@ namespace Briraria.Carma.Cryptography
             if (IsAttached)
                 Load(signature);
             else
-                Load(SignedData, SignatureData);
+                Load(signature, SignedData);
         }
 
         /// <summary>
@@ -183,7 +183,7 @@ namespace Briraria.Carma.Cryptography
         internal CarmaCMSSignature AddCounterSignature(string comment, string uri, CarmaX509Certificate certificate, CarmaCMSSignature signature)
         {
             certificate.SelectStore();
-            byte[] sig = context.CarmaClient.CoSign(SignatureData, certificate.CertID, CertInclude.No, (uint)signature.Index, IsAttached, null, null);
+            byte[] sig = context.CarmaClient.CoSign(SignatureData, certificate.CertID, CertInclude.No, (uint)signature.Index, IsAttached, comment, uri);
             ReloadSignature(sig);
             return signature.CoSignatures.Last();
         }

@@ -29,9 +29,9 @@ namespace Briraria.Carma.Cryptography.Client
             dynamic requestObj = GetRequestObj(caMode.mode_decode, false);
             requestObj.mul_sign = mul_sign;
 
-            dynamic buffer = await RequestJsonBinStreamOutputDataAsync(requestObj, null, token).ConfigureAwait(false);
+            JsonElement buffer = await RequestJsonBinStreamOutputDataAsync(requestObj, null, token).ConfigureAwait(false);
             
-            return buffer == null ? null : JsonSerializer.Deserialize<SignInfo[]>(buffer.GetProperty("result").GetRawText());
+            return JsonSerializer.Deserialize<SignInfo[]>(buffer.GetProperty("result").GetRawText());
         }
     }
 }
