@@ -49,9 +49,9 @@ namespace Briraria.Carma.Cryptography
 
         public virtual void Init()
         {
+            clientId = Guid.NewGuid().ToString();
             string str = GetInitString();   
             CarmaClient = new CarmaClient(ServerAddress, str);
-            clientId = Guid.NewGuid().ToString();
         }
 
         protected virtual string GetInitString()

@@ -35,6 +35,9 @@ namespace Briraria.Carma.Cryptography.Xml
         // Top-level elements to normalise, fixed when the input is loaded.
         List<XmlElement> elements = new List<XmlElement>();
 
+        // The nodes of a node-list input; null when the input was a stream or a document.
+        HashSet<XmlNode>? nodes;
+
         /// <summary>
         /// Создание преобразования
         /// </summary>
@@ -77,15 +80,19 @@ namespace Briraria.Carma.Cryptography.Xml
                     XmlDocument document = new XmlDocument { PreserveWhitespace = true, XmlResolver = null };
                     document.Load(stream);
                     elements = new List<XmlElement> { document.DocumentElement! };
+                    nodes = null;
                     break;
                 case XmlDocument doc:
                     elements = doc.DocumentElement != null ? new List<XmlElement> { doc.DocumentElement } : new List<XmlElement>();
+                    nodes = null;
                     break;
                 case XmlNodeList list:
                     // A node list may hold whole subtrees (an element followed by its descendants);
-                    // an element whose ancestor is in the list is written with that ancestor only.
+                    // an element whose ancestor element is in the list is written with that ancestor only,
+                    // and a child that the list leaves out is not written.
                     var set = new HashSet<XmlNode>(list.Cast<XmlNode>());
                     elements = list.OfType<XmlElement>().Where(e => !HasAncestorIn(e, set)).ToList();
+                    nodes = set;
                     break;
                 default:
                     throw new ArgumentException("Unsupported input type", nameof(obj));
@@ -116,14 +123,14 @@ namespace Briraria.Carma.Cryptography.Xml
 
         static bool HasAncestorIn(XmlNode node, HashSet<XmlNode> set)
         {
-            for (XmlNode? p = node.ParentNode; p != null; p = p.ParentNode)
+            for (XmlNode? p = node.ParentNode; p is XmlElement; p = p.ParentNode)
                 if (set.Contains(p)) return true;
             return false;
         }
 
         // scope maps namespace URI to the nsN prefix declared above; it is copied only when this
         // element adds a declaration, so siblings never see each other's declarations.
-        static void WriteElement(XmlElement element, StringBuilder sb, Dictionary<string, string> scope, ref int counter)
+        void WriteElement(XmlElement element, StringBuilder sb, Dictionary<string, string> scope, ref int counter)
         {
             var local = scope;
             var declarations = new List<KeyValuePair<string, string>>();
@@ -164,10 +171,11 @@ namespace Briraria.Carma.Cryptography.Xml
 
         // Entity references are expanded in place; whitespace-only text, comments and processing
         // instructions are dropped.
-        static void WriteContent(XmlNode parent, StringBuilder sb, Dictionary<string, string> scope, ref int counter)
+        void WriteContent(XmlNode parent, StringBuilder sb, Dictionary<string, string> scope, ref int counter)
         {
             foreach (XmlNode child in parent.ChildNodes)
             {
+                if (nodes != null && !nodes.Contains(child)) continue;
                 switch (child.NodeType)
                 {
                     case XmlNodeType.Element:

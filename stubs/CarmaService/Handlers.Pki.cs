@@ -75,7 +75,16 @@ public static partial class Handlers
     public static Answer mode_getAttrCertInfo(Request r)
     {
         var id = r.Str("senderCertId") ?? "";
-        return AttrCerts.TryGetValue(id, out var der) ? new Answer { ["attrCertInfo"] = Info.AttrCert(der) } : throw new NeedCert(id);
+        var info = Info.AttrCert(AttrCerts.TryGetValue(id, out var der) ? der : throw new NeedCert(id));
+        if (r.Bool("needExtraction"))
+        {
+            // the time checks only: outside its period it reads as an expired certificate does
+            var now = DateTime.UtcNow;
+            int validity = (int)((DateTime)info["ValidFromUTC"]! <= now && now <= (DateTime)info["ValidToUTC"]! ? X509ChainStatusFlags.NoError : X509ChainStatusFlags.NotTimeValid);
+            info["Validity"] = validity;
+            info["ValidityNumber"] = validity.ToString();
+        }
+        return new Answer { ["attrCertInfo"] = info };
     }
 
     public static Answer mode_verifyCertSignature(Request r)

@@ -196,7 +196,7 @@ public static class Signing
         {
             error = e.Message;
         }
-        var certs = cms.SignerInfos.Cast<SignerInfo>().Select(s => Cert(s, pool)).ToArray();
+        var certs = All(cms.SignerInfos).Select(s => Cert(s, pool)).ToArray();
         int chain = certs.Any(c => c == null) ? Service.NotChecked : certs.Aggregate(0, (all, c) => all | r.Service.ChainStatus(c!));
         return Info.Verify(error == null ? 0 : BadSignature, error, chain);
     }

@@ -8,7 +8,7 @@ public static partial class Handlers
     public static Answer mode_enumstore(Request r)
     {
         var address = r.StoreAddress ?? throw new StatusException("ERROR storeAddress is missing");
-        var folder = Path.Combine(r.Service.Root, address.location, address.address ?? "");
+        var folder = r.Service.Folder(address.location, address.address ?? "");
         return new Answer
         {
             ["stores"] = Directory.Exists(folder) ? Directory.GetDirectories(folder).Select(Path.GetFileName).Order().ToArray() : Array.Empty<string>()

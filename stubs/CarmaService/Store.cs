@@ -11,8 +11,13 @@ public sealed partial class Service
     /// <summary>Certificates brought in by mode_setcert2, mode_setcertpk and mode_import, by certId.</summary>
     public ConcurrentDictionary<string, X509Certificate2> TempStore { get; } = new(StringComparer.OrdinalIgnoreCase);
 
-    public string StoreFolder(CarmaStoreNameAddress store) =>
-        Path.Combine(Root, store.location, store.address ?? "", store.name);
+    public string StoreFolder(CarmaStoreNameAddress store) => Folder(store.location, store.address ?? "", store.name);
+
+    /// <summary>The folder under Root of these names; store names are not case-sensitive.</summary>
+    public string Folder(params string[] names) =>
+        names.Where(n => n.Length > 0).Aggregate(Root, (folder, name) =>
+            (Directory.Exists(folder) ? Directory.EnumerateDirectories(folder).FirstOrDefault(d => Path.GetFileName(d).Equals(name, StringComparison.OrdinalIgnoreCase)) : null)
+            ?? Path.Combine(folder, name));
 
     public static string CertId(X509Certificate2 cert) => cert.Thumbprint.ToUpperInvariant();
 

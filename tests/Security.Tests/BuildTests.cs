@@ -38,6 +38,38 @@ public class BuildTests
         transform.LoadInput(new MemoryStream(Encoding.UTF8.GetBytes(input)));
         var output = new StreamReader((Stream)transform.GetOutput()).ReadToEnd();
         Assert.Equal("<ns1:Root xmlns:ns1=\"urn:x\" xmlns:ns2=\"urn:y\" z=\"1\" ns1:p=\"3\" ns2:q=\"2\"><ns2:Child>text</ns2:Child><ns1:Empty></ns1:Empty></ns1:Root>", output);
+
+        // after an XPath transform that leaves the Signature out, as in a SignedXml reference
+        var doc = new XmlDocument { PreserveWhitespace = true };
+        doc.LoadXml("<a:Root xmlns:a=\"urn:x\"><a:Value>1</a:Value></a:Root>");
+        string Normalised(object input) { var t = new XmlDsigSmevGovRuTransform(); t.LoadInput(input); return new StreamReader((Stream)t.GetOutput()).ReadToEnd(); }
+        var unsigned = Normalised(doc);
+        var xpathXml = new XmlDocument();
+        xpathXml.LoadXml($"<XPath xmlns:ds=\"{SignedXml.XmlDsigNamespaceUrl}\">not(ancestor-or-self::ds:Signature)</XPath>");
+        var reference = new Reference("");
+        var xpath = new XmlDsigXPathTransform();
+        xpath.LoadInnerXml(xpathXml.ChildNodes);
+        reference.AddTransform(xpath);
+        reference.AddTransform(new XmlDsigSmevGovRuTransform());
+        CryptoConfig.AddAlgorithm(typeof(XmlDsigSmevGovRuTransform), XmlDsigSmevGovRuTransform.AlgorithmUri);
+        using var rsa = RSA.Create(2048);
+        var signed = new SignedXml(doc) { SigningKey = rsa };
+        signed.AddReference(reference);
+        signed.ComputeSignature();
+        doc.DocumentElement!.AppendChild(doc.ImportNode(signed.GetXml(), true));
+        bool Check()
+        {
+            var check = new SignedXml(doc);
+            check.SafeCanonicalizationMethods.Add(SignedXml.XmlDsigXPathTransformUrl);
+            check.SafeCanonicalizationMethods.Add(XmlDsigSmevGovRuTransform.AlgorithmUri);
+            check.LoadXml((XmlElement)doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]!);
+            return check.CheckSignature(rsa);
+        }
+        Assert.True(Check());
+        xpath.LoadInput(doc);
+        Assert.Equal(unsigned, Normalised(xpath.GetOutput()));
+        doc.DocumentElement["a:Value"]!.InnerText = "2";
+        Assert.False(Check());
     }
 
     [Fact]

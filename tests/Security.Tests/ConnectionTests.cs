@@ -10,7 +10,9 @@ public class ConnectionTests(ServiceFixture service)
     [Fact]
     public async Task Context_client_pings_and_checks_the_version()
     {
-        var client = service.NewContext().CarmaClient;
+        var context = service.NewContext();
+        var client = context.CarmaClient;
+        Assert.Matches("CLIENT_ID=\"[0-9a-f-]{36}\"", client.InitString);
         Assert.True(client.PingService(true, out var error), error);
         Assert.True((await client.PingServiceAsync(true)).Success);
         Assert.True((await client.PingAsync(true)).success);
@@ -70,6 +72,8 @@ public class ConnectionTests(ServiceFixture service)
         var store = new CarmaX509Store("Two", "", CarmaStoreLocation.CurrentUser, context);
         Assert.Equal(2, store.Certificates.Count);
         Assert.Empty(new CarmaX509Store("Empty", "", CarmaStoreLocation.CurrentUser, context).GetCertificates());
+        // the default store, "MY", is the folder sscu/My
+        Assert.Contains(new CarmaX509Store(context).GetCertificates(), c => c.Thumbprint == service.User.Thumbprint);
     }
 
     [Fact]

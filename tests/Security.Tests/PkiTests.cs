@@ -21,8 +21,8 @@ public class PkiTests(ServiceFixture service)
         return builder.Build(service.Ca, 42, Now.AddDays(7), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1, Now);
     }
 
-    /// <summary>An RFC 5755 attribute certificate of service.User with a role, signed by service.Ca.</summary>
-    private byte[] MakeAttrCert()
+    /// <summary>An RFC 5755 attribute certificate of service.User with a role, signed by service.Ca, valid 30 days from Now + days.</summary>
+    private byte[] MakeAttrCert(int days = 0)
     {
         var w = new AsnWriter(AsnEncodingRules.DER);
         using (w.PushSequence())
@@ -40,8 +40,8 @@ public class PkiTests(ServiceFixture service)
             w.WriteInteger(0x1234);
             using (w.PushSequence())
             {
-                w.WriteGeneralizedTime(Now, omitFractionalSeconds: true);
-                w.WriteGeneralizedTime(Now.AddDays(30), omitFractionalSeconds: true);
+                w.WriteGeneralizedTime(Now.AddDays(days), omitFractionalSeconds: true);
+                w.WriteGeneralizedTime(Now.AddDays(days + 30), omitFractionalSeconds: true);
             }
             using (w.PushSequence())
             using (w.PushSequence())
@@ -138,6 +138,9 @@ public class PkiTests(ServiceFixture service)
         Assert.Equal(info.Id, (await client.ParseAttrCerts(der, default)).Id);
         var again = client.GetCertAttrInfo(info.Id);
         Assert.Equal((info.HolderSerial, info.Issuer, "urn:role:auditor"), (again.HolderSerial, again.Issuer, again.Attributes.Single().FormattedData));
+        Assert.Equal((X509ChainStatusFlags.NoError, 0), (again.Validity, again.ValidityNumber));
+        var expired = client.GetCertAttrInfo(client.ParseAttrCert(MakeAttrCert(-60)).Id);
+        Assert.Equal((X509ChainStatusFlags.NotTimeValid, 1), (expired.Validity, expired.ValidityNumber));
 
         Assert.Throws<CarmaServiceException>(() => client.ParseAttrCert(MakeCrl()));
         Assert.Throws<NeedCertException>(() => client.GetCertAttrInfo("00"));

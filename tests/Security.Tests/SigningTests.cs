@@ -75,6 +75,13 @@ public class SigningTests(ServiceFixture service)
         Assert.True(result.IsSignValid);
         Assert.False(result.IsCertValid);
         Assert.NotEqual(16199, result.CertificateVerifyResult);
+
+        // counter-signed by a self-signed certificate that no Root store holds: the chain is not valid
+        var selfSigned = ServiceFixture.MakeCa("CN=Self-signed Counter-signer");
+        service.AddToStore("My", selfSigned, withKey: true);
+        var counterSigned = client.Verify(Data, client.CoSign(detached, selfSigned.Thumbprint, CertInclude.FullChain, 0, false));
+        Assert.True(counterSigned.IsSignValid);
+        Assert.False(counterSigned.IsCertValid);
     }
 
     [Fact]
