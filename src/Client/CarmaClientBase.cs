@@ -24,7 +24,7 @@ namespace Briraria.Carma.Cryptography.Client
             var fields = request as IDictionary<string, object?>;
             if (fields == null || !fields.ContainsKey("streamId"))
             {
-                return await PostAsync(request, input == null ? null : await ReadChunkAsync(input, int.MaxValue, sync, token).ConfigureAwait(false), sync, token).ConfigureAwait(false);
+                return await PostAsync(request, data as byte[] ?? (input == null ? null : await ReadChunkAsync(input, int.MaxValue, sync, token).ConfigureAwait(false)), sync, token).ConfigureAwait(false);
             }
 
             int size = ((CarmaClient)this).StreamBufferSize;
@@ -112,6 +112,13 @@ namespace Briraria.Carma.Cryptography.Client
             return answer.json;
         }
 
+        private JsonElement JsonBytes(object request, object? data, out byte[] output)
+        {
+            var answer = Wait(ExchangeAsync(request, data, true, CancellationToken.None));
+            output = ReadOutput(answer.output);
+            return answer.json;
+        }
+
         private static byte[] ReadOutput(Stream output)
         {
             using (output)
@@ -138,19 +145,9 @@ namespace Briraria.Carma.Cryptography.Client
 
         internal Task<JsonElement> RequestJsonBinStreamOutputDataAsync(object request, Stream? data, CancellationToken token = default) => JsonAsync(request, data, token);
 
-        internal JsonElement RequestJsonBinStreamOutputData(object request, Stream? data, ref byte[] output)
-        {
-            var answer = Wait(ExchangeAsync(request, data, true, CancellationToken.None));
-            output = ReadOutput(answer.output);
-            return answer.json;
-        }
+        internal JsonElement RequestJsonBinStreamOutputData(object request, Stream? data, ref byte[] output) => JsonBytes(request, data, out output);
 
-        internal JsonElement RequestJsonBinOutputData(object request, byte[] data, out byte[] output)
-        {
-            var answer = Wait(ExchangeAsync(request, data, true, CancellationToken.None));
-            output = ReadOutput(answer.output);
-            return answer.json;
-        }
+        internal JsonElement RequestJsonBinOutputData(object request, byte[] data, out byte[] output) => JsonBytes(request, data, out output);
 
         internal async Task<byte[]> RequestJsonBinOutputDataAsync(object request, byte[] data, CancellationToken token = default)
         {

@@ -45,7 +45,6 @@ namespace Briraria.Carma.Cryptography.Client
         mode_stream_encryptsimple,
         mode_decryptsimple,
         mode_stream_decryptsimple,
-        mode_streamdecsecret,
         mode_parsecrl,
         mode_parseAttrCert,
         mode_getAttrCertInfo,

@@ -44,7 +44,7 @@ public static partial class Handlers
     /// <summary>The ids of the recipients whose certificates are in the stores or the temp store.</summary>
     public static Answer mode_getreciplist(Request r)
     {
-        var known = r.Service.AllStoreCerts().Select(s => s.cert).Concat(r.Service.TempStore.Values).ToList();
+        var known = r.Service.KnownCerts().ToList();
         var ids = DecodeEnveloped(r.Data).RecipientInfos.Cast<RecipientInfo>()
             .SelectMany(ri => known.Where(c => Matches(ri, c)).Take(1))
             .Select(Service.CertId).Distinct().ToArray();
@@ -108,7 +108,6 @@ public static partial class Handlers
     public static Answer mode_decSimmetric(Request r) => SecretDecrypt(r);
     public static Answer mode_decryptsimple(Request r) => SecretDecrypt(r);
     public static Answer mode_stream_decryptsimple(Request r) => SecretDecrypt(r);
-    public static Answer mode_streamdecsecret(Request r) => SecretDecrypt(r);
 
     private static AesGcm SecretKey(Request r) =>
         r.Bytes("params") is { Length: 32 } secret ? new AesGcm(secret, 16) : throw new StatusException("ERROR the secret (params) must be 32 bytes");

@@ -48,8 +48,7 @@ public static partial class Handlers
                 ["AuthorityKeyId"] = aki is { } id ? Convert.ToHexString(id.Span) : "",
                 ["Issuer"] = issuer.Name,
                 ["X500NameIssuer"] = issuer.Name,
-                ["OIDIssuer"] = string.Join(",", issuer.EnumerateRelativeDistinguishedNames().Where(n => !n.HasMultipleElements)
-                    .Select(n => $"{n.GetSingleElementType().Value}={n.GetSingleElementValue()}")),
+                ["OIDIssuer"] = Info.OidText(issuer),
                 ["Number"] = number.ToString(),
                 ["ValidFromUTC"] = thisUpdate.UtcDateTime,
                 ["ValidToUTC"] = (nextUpdate ?? DateTimeOffset.MaxValue).UtcDateTime,
@@ -140,26 +139,14 @@ public static partial class Handlers
             using var rsa = issuer.GetRSAPublicKey();
             valid = rsa != null && rsa.VerifyData(tbs, signature, hash, RSASignaturePadding.Pkcs1);
         }
-        using var chain = r.Service.BuildChain(issuer);
-        var status = chain.ChainStatus.Aggregate(X509ChainStatusFlags.NoError, (all, s) => all | s.Status);
-        return new Answer
-        {
-            ["verifyResult"] = new Dictionary<string, object?>
-            {
-                ["SignatureVerifyResult"] = valid ? 0 : unchecked((long)(uint)0x80090006), // NTE_BAD_SIGNATURE
-                ["SignatureVerifyResultString"] = valid ? "Signature is valid" : "Signature is invalid",
-                ["CertificateVerifyResult"] = (long)status,
-                ["CertificateVerifyResultString"] = status == X509ChainStatusFlags.NoError ? "Certificate is valid"
-                    : string.Join("; ", chain.ChainStatus.Select(s => s.StatusInformation.Trim())),
-            },
-        };
+        return new Answer { ["verifyResult"] = Info.Verify(valid ? 0 : Signing.BadSignature, valid ? null : "the issuer's signature does not match", r.Service.ChainStatus(issuer)) };
     }
 
     public static Answer mode_checkEncapTSP(Request r)
     {
         var fields = Info.Tst(r.Data);
         Rfc3161TimestampToken.TryDecode(r.Data, out var token, out _);
-        var candidates = new X509Certificate2Collection(r.Service.AllStoreCerts().Select(c => c.cert).Concat(r.Service.TempStore.Values).ToArray());
+        var candidates = new X509Certificate2Collection(r.Service.KnownCerts().ToArray());
         if (!token!.VerifySignatureForHash(token.TokenInfo.GetMessageHash().Span, token.TokenInfo.HashAlgorithmId, out _, candidates))
             throw new StatusException("ERROR the time-stamp token's signature does not verify");
         return new Answer { Output = Encoding.Unicode.GetBytes(JsonSerializer.Serialize(fields)) };

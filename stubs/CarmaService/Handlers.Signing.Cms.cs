@@ -157,7 +157,7 @@ public static class Signing
         if (extra != null)
             pool.Add(extra);
         if (All(cms.SignerInfos).Any(si => Cert(si, pool) == null))
-            pool.AddRange(r.Service.AllStoreCerts().Select(c => c.cert).Concat(r.Service.TempStore.Values).ToArray());
+            pool.AddRange(r.Service.KnownCerts().ToArray());
         return pool;
     }
 

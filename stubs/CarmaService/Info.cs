@@ -13,7 +13,7 @@ public static partial class Info
     public static Dictionary<string, object?> Cert(Service service, X509Certificate2 cert, bool needExtraction)
     {
         using var chain = service.BuildChain(cert);
-        var status = chain.ChainStatus.Aggregate(X509ChainStatusFlags.NoError, (all, s) => all | s.Status);
+        var status = Service.Flags(chain);
         var keyUsage = cert.Extensions.OfType<X509KeyUsageExtension>().FirstOrDefault()?.KeyUsages ?? X509KeyUsageFlags.None;
         var key = cert.PublicKey;
         return new Dictionary<string, object?>
@@ -37,8 +37,8 @@ public static partial class Info
             ["Description"] = cert.Subject,
             ["X500Description"] = cert.SubjectName.Name,
             ["X500NameIssuer"] = cert.IssuerName.Name,
-            ["OIDIssuer"] = string.Join(",", Rdns(cert.IssuerName).Select(p => $"{p.oid}={(p.value.Contains(',') ? $"\"{p.value}\"" : p.value)}")),
-            ["OIDDescription"] = string.Join(",", Rdns(cert.SubjectName).Select(p => $"{p.oid}={(p.value.Contains(',') ? $"\"{p.value}\"" : p.value)}")),
+            ["OIDIssuer"] = OidText(cert.IssuerName),
+            ["OIDDescription"] = OidText(cert.SubjectName),
             ["SubjectTags"] = Tags(cert.SubjectName),
             ["IssuerTags"] = Tags(cert.IssuerName),
             ["ValidFromUTC"] = cert.NotBefore.ToUniversalTime(),
@@ -78,6 +78,10 @@ public static partial class Info
         name.EnumerateRelativeDistinguishedNames(reversed: true)
             .Where(r => !r.HasMultipleElements)
             .Select(r => (r.GetSingleElementType().Value!, r.GetSingleElementValue() ?? ""));
+
+    /// <summary>"2.5.4.3=…,2.5.4.10=…", a value with a comma in quotes.</summary>
+    public static string OidText(X500DistinguishedName name) =>
+        string.Join(",", Rdns(name).Select(p => $"{p.oid}={(p.value.Contains(',') ? $"\"{p.value}\"" : p.value)}"));
 
     /// <summary>"CN=…\r\nO=…", each short name once.</summary>
     private static string Tags(X500DistinguishedName name) =>

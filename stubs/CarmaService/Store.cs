@@ -26,10 +26,11 @@ public sealed partial class Service
             ? X509CertificateLoader.LoadPkcs12FromFile(path, null, X509KeyStorageFlags.Exportable)
             : X509CertificateLoader.LoadCertificateFromFile(path);
 
+    private static bool IsCertFile(string path) =>
+        path.EndsWith(".cer", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".pfx", StringComparison.OrdinalIgnoreCase);
+
     public static IEnumerable<string> CertFiles(string folder) =>
-        Directory.Exists(folder)
-            ? Directory.EnumerateFiles(folder).Where(f => f.EndsWith(".cer", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".pfx", StringComparison.OrdinalIgnoreCase)).Order()
-            : [];
+        Directory.Exists(folder) ? Directory.EnumerateFiles(folder).Where(IsCertFile).Order() : [];
 
     /// <summary>The certificate of certId in the request's current stores, then in the temp store.</summary>
     public X509Certificate2 FindCert(Request request, string? certId) =>
@@ -52,10 +53,12 @@ public sealed partial class Service
     /// <summary>Every certificate of every store folder, each with the name of its store.</summary>
     public IEnumerable<(string storeName, X509Certificate2 cert)> AllStoreCerts() =>
         Directory.Exists(Root)
-            ? Directory.EnumerateFiles(Root, "*", SearchOption.AllDirectories)
-                .Where(f => f.EndsWith(".cer", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".pfx", StringComparison.OrdinalIgnoreCase))
+            ? Directory.EnumerateFiles(Root, "*", SearchOption.AllDirectories).Where(IsCertFile)
                 .Select(f => (Path.GetFileName(Path.GetDirectoryName(f))!, LoadFile(f)))
             : [];
+
+    /// <summary>Every certificate of the store folders and the temp store.</summary>
+    public IEnumerable<X509Certificate2> KnownCerts() => AllStoreCerts().Select(s => s.cert).Concat(TempStore.Values);
 
     /// <summary>
     /// Builds the chain with the Root stores' certificates as the only trust anchors and all other
@@ -77,8 +80,11 @@ public sealed partial class Service
     public int ChainStatus(X509Certificate2 cert)
     {
         using var chain = BuildChain(cert);
-        return (int)chain.ChainStatus.Aggregate(X509ChainStatusFlags.NoError, (all, s) => all | s.Status);
+        return (int)Flags(chain);
     }
+
+    public static X509ChainStatusFlags Flags(X509Chain chain) =>
+        chain.ChainStatus.Aggregate(X509ChainStatusFlags.NoError, (all, s) => all | s.Status);
 
     /// <summary>Value reported when no chain check was asked for.</summary>
     public const int NotChecked = 16199;
