@@ -1,7 +1,4 @@
-using System.Formats.Asn1;
-using System.Numerics;
 using System.Security.Cryptography;
-using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Briraria.Carma.Cryptography;
@@ -21,88 +18,7 @@ public class PkiTests(ServiceFixture service)
         return builder.Build(service.Ca, 42, Now.AddDays(7), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1, Now);
     }
 
-    /// <summary>An RFC 5755 attribute certificate of service.User with a role, signed by service.Ca, valid 30 days from Now + days.</summary>
-    private byte[] MakeAttrCert(int days = 0)
-    {
-        var w = new AsnWriter(AsnEncodingRules.DER);
-        using (w.PushSequence())
-        {
-            w.WriteInteger(1);
-            using (w.PushSequence())
-            using (w.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 0)))
-            {
-                WriteGeneralNames(w, service.User.IssuerName);
-                w.WriteInteger(service.User.SerialNumberBytes.Span);
-            }
-            using (w.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 0)))
-                WriteGeneralNames(w, service.Ca.SubjectName);
-            WriteSha256Rsa(w);
-            w.WriteInteger(0x1234);
-            using (w.PushSequence())
-            {
-                w.WriteGeneralizedTime(Now.AddDays(days), omitFractionalSeconds: true);
-                w.WriteGeneralizedTime(Now.AddDays(days + 30), omitFractionalSeconds: true);
-            }
-            using (w.PushSequence())
-            using (w.PushSequence())
-            {
-                w.WriteObjectIdentifier("2.5.4.72");
-                using (w.PushSetOf())
-                using (w.PushSequence())
-                using (w.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 1)))
-                    w.WriteCharacterString(UniversalTagNumber.IA5String, "urn:role:auditor", new Asn1Tag(TagClass.ContextSpecific, 6));
-            }
-        }
-        var tbs = w.Encode();
-        w = new AsnWriter(AsnEncodingRules.DER);
-        using (w.PushSequence())
-        {
-            w.WriteEncodedValue(tbs);
-            WriteSha256Rsa(w);
-            w.WriteBitString(service.Ca.GetRSAPrivateKey()!.SignData(tbs, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-        }
-        return w.Encode();
-    }
-
-    private static void WriteGeneralNames(AsnWriter w, X500DistinguishedName name)
-    {
-        using (w.PushSequence())
-        using (w.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 4)))
-            w.WriteEncodedValue(name.RawData);
-    }
-
-    private static void WriteSha256Rsa(AsnWriter w)
-    {
-        using (w.PushSequence())
-        {
-            w.WriteObjectIdentifier("1.2.840.113549.1.1.11");
-            w.WriteNull();
-        }
-    }
-
-    /// <summary>An RFC 3161 token for hash, signed by a TSA certificate, which it holds when withCert.</summary>
-    private static byte[] MakeTimeStamp(byte[] hash, X509Certificate2 tsa, bool withCert = true)
-    {
-        var info = new Rfc3161TimestampTokenInfo(new Oid("1.2.3.4.5"), new Oid("2.16.840.1.101.3.4.2.1"), hash, new byte[] { 0x0A, 0x0B }, Now);
-        var cms = new SignedCms(new ContentInfo(new Oid("1.2.840.113549.1.9.16.1.4"), info.Encode()));
-        var signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, tsa, tsa.GetRSAPrivateKey()) { IncludeOption = withCert ? X509IncludeOption.EndCertOnly : X509IncludeOption.None };
-        var essCertIdV2 = new AsnWriter(AsnEncodingRules.DER);
-        using (essCertIdV2.PushSequence())
-        using (essCertIdV2.PushSequence())
-        using (essCertIdV2.PushSequence())
-            essCertIdV2.WriteOctetString(SHA256.HashData(tsa.RawData));
-        signer.SignedAttributes.Add(new AsnEncodedData("1.2.840.113549.1.9.16.2.47", essCertIdV2.Encode()));
-        cms.ComputeSignature(signer);
-        return cms.Encode();
-    }
-
-    private static X509Certificate2 MakeTsa()
-    {
-        using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=Test TSA", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.8")], true));
-        return request.CreateSelfSigned(Now.AddDays(-1), Now.AddDays(30));
-    }
+    private byte[] MakeAttrCert(int days = 0) => ServiceFixture.MakeAttrCert(service.User, service.Ca, 0x1234, Now.AddDays(days), Now.AddDays(days + 30));
 
     [Fact]
     public void A_crl_is_parsed()
@@ -167,9 +83,9 @@ public class PkiTests(ServiceFixture service)
     public void A_time_stamp_token_is_checked_and_decoded()
     {
         var client = service.NewContext().CarmaClient;
-        var tsa = MakeTsa();
+        var tsa = ServiceFixture.MakeTsa();
         var hash = SHA256.HashData("data"u8);
-        var token = MakeTimeStamp(hash, tsa);
+        var token = ServiceFixture.MakeTimeStamp(hash, tsa, Now);
         var tst = client.ChechEncapsulatesTimeStamp(token);
         Assert.Equal(("0A0B", "1.2.3.4.5", "2.16.840.1.101.3.4.2.1"), (tst.Serial, tst.Policy, tst.HashAlgorithm));
         Assert.Equal(Convert.ToHexString(hash), tst.HashValue);
@@ -177,7 +93,7 @@ public class PkiTests(ServiceFixture service)
 
         // a token without the TSA certificate is checked with the one in a store; the signature value ends the token
         service.AddToStore("TSA", tsa, withKey: false, location: "pki");
-        token = MakeTimeStamp(hash, tsa, withCert: false);
+        token = ServiceFixture.MakeTimeStamp(hash, tsa, Now, withCert: false);
         Assert.Equal("0A0B", client.ChechEncapsulatesTimeStamp(token).Serial);
         token[^1] ^= 1;
         Assert.Throws<CarmaServiceException>(() => client.ChechEncapsulatesTimeStamp(token));

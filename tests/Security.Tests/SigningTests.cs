@@ -1,4 +1,3 @@
-using System.Formats.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
@@ -121,49 +120,16 @@ public class SigningTests(ServiceFixture service)
         var client = service.NewContext().CarmaClient;
         var cms = new SignedCms(new ContentInfo(Data), true);
         cms.Decode(client.Sign(Data, Id));
-        using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=Test TSA", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.8")], true)); // time stamping
-        var tsa = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
         var time = DateTimeOffset.UtcNow.AddMinutes(-5);
         var imprint = SHA256.HashData(cms.SignerInfos[0].GetSignature());
-        cms.SignerInfos[0].AddUnsignedAttribute(new AsnEncodedData("1.2.840.113549.1.9.16.2.14", TimeStampToken(tsa, imprint, time)));
+        cms.SignerInfos[0].AddUnsignedAttribute(new AsnEncodedData("1.2.840.113549.1.9.16.2.14", ServiceFixture.MakeTimeStamp(imprint, ServiceFixture.MakeTsa(), time)));
 
         Assert.All([client.GetSignInfo(Data, cms.Encode()), await client.DecodeMultiformDataCMS(cms.Encode(), In(Data))], infos =>
         {
             var tst = Assert.Single(infos).TstInfo;
-            Assert.Equal(("1", "1.2.3.4.1", "2.16.840.1.101.3.4.2.1", Convert.ToHexString(imprint), "2A"), (tst.Version, tst.Policy, tst.HashAlgorithm, tst.HashValue, tst.Serial));
+            Assert.Equal(("1", "1.2.3.4.5", "2.16.840.1.101.3.4.2.1", Convert.ToHexString(imprint), "0A0B"), (tst.Version, tst.Policy, tst.HashAlgorithm, tst.HashValue, tst.Serial));
             Assert.Equal(time.UtcDateTime.ToString("s"), tst.TimeStampUTC.ToUniversalTime().ToString("s"));
         });
-    }
-
-    /// <summary>An RFC 3161 token: TSTInfo signed by the TSA with its ESS signing-certificate-v2 attribute.</summary>
-    private static byte[] TimeStampToken(X509Certificate2 tsa, byte[] imprint, DateTimeOffset time)
-    {
-        var info = new AsnWriter(AsnEncodingRules.DER);
-        using (info.PushSequence())
-        {
-            info.WriteInteger(1);
-            info.WriteObjectIdentifier("1.2.3.4.1");
-            using (info.PushSequence())
-            {
-                using (info.PushSequence())
-                    info.WriteObjectIdentifier("2.16.840.1.101.3.4.2.1");
-                info.WriteOctetString(imprint);
-            }
-            info.WriteInteger(42);
-            info.WriteGeneralizedTime(time, omitFractionalSeconds: true);
-        }
-        var ess = new AsnWriter(AsnEncodingRules.DER);
-        using (ess.PushSequence())
-        using (ess.PushSequence())
-        using (ess.PushSequence())
-            ess.WriteOctetString(SHA256.HashData(tsa.RawData));
-        var signer = new CmsSigner(tsa);
-        signer.SignedAttributes.Add(new AsnEncodedData("1.2.840.113549.1.9.16.2.47", ess.Encode()));
-        var token = new SignedCms(new ContentInfo(new Oid("1.2.840.113549.1.9.16.1.4"), info.Encode()));
-        token.ComputeSignature(signer);
-        return token.Encode();
     }
 
     [Fact]
@@ -192,7 +158,7 @@ public class SigningTests(ServiceFixture service)
     public async Task Signature_with_an_attribute_certificate_carries_it()
     {
         var client = service.NewContext().CarmaClient;
-        var attrCert = AttributeCertificate(service.User, service.Ca);
+        var attrCert = ServiceFixture.MakeAttrCert(service.User, service.Ca, 7, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
         var signatures = new[] { Bytes(client.SignAC(In(Data), Id, attrCert)), Bytes(await client.SignACAsync(In(Data), Id, attrCert)),
             Bytes(await client.RequestStreamSignatureAsync(Id, attrCert, In(Data), default)) };
         Assert.All(signatures, s =>
@@ -202,54 +168,6 @@ public class SigningTests(ServiceFixture service)
             Assert.Equal(attrCert, info.AttrCert.RawData);
             Assert.Equal("07", info.AttrCert.Serial);
         });
-    }
-
-    /// <summary>An RFC 5755 attribute certificate for the holder, issued and signed by the CA.</summary>
-    private static byte[] AttributeCertificate(X509Certificate2 holder, X509Certificate2 issuer)
-    {
-        void Names(AsnWriter w, X500DistinguishedName name)
-        {
-            using (w.PushSequence())
-            using (w.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 4, true)))
-                w.WriteEncodedValue(name.RawData);
-        }
-        void Alg(AsnWriter w) { using (w.PushSequence()) { w.WriteObjectIdentifier("1.2.840.113549.1.1.11"); w.WriteNull(); } }
-        var info = new AsnWriter(AsnEncodingRules.DER);
-        using (info.PushSequence())
-        {
-            info.WriteInteger(1);
-            using (info.PushSequence())
-            using (info.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 0, true)))
-            {
-                Names(info, holder.IssuerName);
-                info.WriteInteger(holder.SerialNumberBytes.Span);
-            }
-            using (info.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 0, true)))
-                Names(info, issuer.SubjectName);
-            Alg(info);
-            info.WriteInteger(7);
-            using (info.PushSequence())
-            {
-                info.WriteGeneralizedTime(DateTimeOffset.UtcNow.AddDays(-1), true);
-                info.WriteGeneralizedTime(DateTimeOffset.UtcNow.AddYears(1), true);
-            }
-            using (info.PushSequence())
-            using (info.PushSequence())
-            {
-                info.WriteObjectIdentifier("1.3.6.1.5.5.7.10.4"); // group
-                using (info.PushSetOf())
-                    info.WriteCharacterString(UniversalTagNumber.UTF8String, "signers");
-            }
-        }
-        var tbs = info.Encode();
-        var ac = new AsnWriter(AsnEncodingRules.DER);
-        using (ac.PushSequence())
-        {
-            ac.WriteEncodedValue(tbs);
-            Alg(ac);
-            ac.WriteBitString(issuer.GetRSAPrivateKey()!.SignData(tbs, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-        }
-        return ac.Encode();
     }
 
     [Fact]
