@@ -177,6 +177,15 @@ namespace Briraria.Carma.Cryptography.Client
 				return;
 			}
 
+			// Формат "host:port$tokenBase64"
+			var hostToken = initStr.Split(new[] { '$' }, 2);
+			if (hostToken.Length == 2 && !hostToken[0].Contains("="))
+			{
+				_url = "http://" + hostToken[0];
+				_accessToken = hostToken[1];
+				return;
+			}
+
 			try
 			{
 				if (initStr[initStr.Length - 1] != ';')

@@ -19,6 +19,12 @@ public class ConnectionTests(ServiceFixture service)
         client.CheckVersion();
         await client.CheckVersionAsync();
         client.Init($"SERVER={service.Url};");
+
+        var plain = new CarmaClient();
+        var hostPort = new Uri(service.Url).Authority;
+        plain.Init($"{hostPort}$dG9rZW4=");
+        Assert.Equal($"http://{hostPort}", plain.UrlAddress);
+        Assert.ThrowsAny<Exception>(() => new CarmaClient().Init(""));
     }
 
     [Fact]
