@@ -22,17 +22,17 @@ namespace Briraria.Carma.Cryptography.Client
             var response = await RequestJsonAsync(obj, token).ConfigureAwait(false);
             object[] certInfosElements = JsonSerializer.Deserialize<object[]>(response.GetProperty("certInfos").GetRawText());
             var lst = new List<CertInfo>();
-            try
+            foreach(var certInfoElement in certInfosElements)
             {
-                foreach(var certInfoElement in certInfosElements)
+                try
                 {
                     var infoElement = SJsonConverter.ToDictionaryRecursive((JsonElement)certInfoElement);
                     var certInfo = CertInfo.ParseDictionary(infoElement);
                     lst.Add(certInfo);
                 }
+                catch (InvalidOperationException) { } //расшифровка падает иногда с ошибкой, но всю информацию мы все равно собираем - доберем таким образом
+                catch (NeedCertException) { }
             }
-            catch (InvalidOperationException) { } //расшифровка падает иногда с ошибкой, но всю информацию мы все равно собираем - доберем таким образом
-            catch (NeedCertException) { }
             return lst.ToArray();
         }
     }

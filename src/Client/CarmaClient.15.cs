@@ -75,9 +75,9 @@ namespace Briraria.Carma.Cryptography.Client
 		{
 			dynamic request = GetRequestObj(caMode.mode_sign_pack);
 
+			request.attrib = new System.Dynamic.ExpandoObject();
 			if (certInclude != CertInclude.No)
 			{
-				request.attrib = new System.Dynamic.ExpandoObject();
 				request.attrib.include_chain = certInclude switch
 				{
 					CertInclude.endUser => 2,
@@ -85,14 +85,14 @@ namespace Briraria.Carma.Cryptography.Client
 					_ => 0
 				};
 				//0 -нет.
-
-				request.attrib.signature = Convert.ToBase64String(signature);
-				request.attrib.signature_type = isAttached ? "attached" : "detached";
-
-				if (!string.IsNullOrEmpty(comment)) { request.comment = comment; }
-
-				if (cert != null) { request.attrib.subject_cert = cert; }
 			}
+
+			request.attrib.signature = Convert.ToBase64String(signature);
+			request.attrib.signature_type = isAttached ? "attached" : "detached";
+
+			if (!string.IsNullOrEmpty(comment)) { request.comment = comment; }
+
+			if (cert != null) { request.attrib.subject_cert = cert; }
 
 			request.uri = uri;
 			return await RequestJsonStreamOutputStreamAsync(request, data, token).ConfigureAwait(false);

@@ -49,17 +49,16 @@ namespace Briraria.Carma.Cryptography.Client
             object[] certInfoArr = System.Text.Json.JsonSerializer.Deserialize<object[]>(response.GetProperty("certInfos").GetRawText());
 
             List<CertInfo> listCertInfos = new List<CertInfo>();
-            try
+            foreach (var certInfoObj in certInfoArr)
             {
-
-                foreach (var certInfoObj in certInfoArr)
+                try
                 {
                     var crtInfo = CertInfo.ParseDictionary(Converters.SJsonConverter.ToDictionaryRecursive((System.Text.Json.JsonElement)certInfoObj));
                     if (crtInfo != null)
                         listCertInfos.Add(crtInfo);
                 }
+                catch (InvalidOperationException) { }
             }
-            catch (InvalidOperationException) { }
 
             return listCertInfos.ToArray();
 
@@ -83,17 +82,16 @@ namespace Briraria.Carma.Cryptography.Client
             object[] certInfoArr = System.Text.Json.JsonSerializer.Deserialize<object[]>(((System.Text.Json.JsonElement)response.GetProperty("certInfos")));
 
             List<CertInfo> listCertInfos = new List<CertInfo>();
-            try
+            foreach (var certInfoObj in certInfoArr)
             {
-
-                foreach (var certInfoObj in certInfoArr)
+                try
                 {
                     var crtInfo = CertInfo.ParseDictionary(Converters.SJsonConverter.ToDictionaryRecursive((System.Text.Json.JsonElement)certInfoObj));
                     if (crtInfo != null)
                         listCertInfos.Add(crtInfo);
                 }
+                catch (InvalidOperationException) { }
             }
-            catch { }
 
             return listCertInfos.ToArray();
 

@@ -183,7 +183,7 @@ namespace Briraria.Carma.Cryptography.Client
 
         public byte[] Encrypt(string dataFilename, string senderCertId, string[] recipientsCertIds)
         {
-            var fs = new FileStream(dataFilename, FileMode.Open);
+            using var fs = new FileStream(dataFilename, FileMode.Open, FileAccess.Read);
 
             var ret = EncryptStream(fs, senderCertId, recipientsCertIds);
 
@@ -192,7 +192,7 @@ namespace Briraria.Carma.Cryptography.Client
 
         public Stream EncryptStream(string dataFilename, string senderCertId, string[] recipientsCertIds)
         {
-            var fs = new FileStream(dataFilename, FileMode.Open);
+            using var fs = new FileStream(dataFilename, FileMode.Open, FileAccess.Read);
 
             return EncryptStream(fs, senderCertId, recipientsCertIds);
         }

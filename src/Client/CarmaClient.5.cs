@@ -52,7 +52,7 @@ namespace Briraria.Carma.Cryptography.Client
 
         public byte[] Decrypt(string fileName, string recipientCertId)
         {
-            using var stream = new FileStream(fileName, FileMode.Open);
+            using var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
             return Decrypt(stream, recipientCertId);
         }
         public void DecryptFileSelf(string fileName, string recipientCertId)

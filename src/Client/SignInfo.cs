@@ -139,13 +139,13 @@ namespace Briraria.Carma.Cryptography.Client
 
 			if (dictionary.ContainsKey("SignTimeUTC"))
 			{
-				signInfo.SignTimeUTC = (DateTime?)ParserHelper.ParseUtcDateTimeNullable(dictionary["SignTimeUTC"].ToString());
+				signInfo.SignTimeUTC = dictionary["SignTimeUTC"] as DateTime? ?? ParserHelper.ParseUtcDateTimeNullable(dictionary["SignTimeUTC"]?.ToString());
 				signInfo.SignTime = signInfo.SignTimeUTC?.ToLocalTime();
 				signInfo.SourceDictionary["SignTime"] = signInfo.SignTime;
 				signInfo.SourceDictionary["SignTimeUTC"] = signInfo.SignTimeUTC;
 			}
 			signInfo.TstInfo = signInfo.Extensions.FirstOrDefault(ex => ex.OID == "1.2.840.113549.1.9.16.2.14")?.ToTstInfo();
-			signInfo.SourceDictionary.Add("TstInfo", signInfo.TstInfo);
+			signInfo.SourceDictionary["TstInfo"] = signInfo.TstInfo;
 
 			FixDictionary(signInfo);
 

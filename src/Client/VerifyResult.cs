@@ -19,7 +19,7 @@ public class VerifyResult
 
     public bool IsCertValid => CertificateVerifyResult == 0;  // Подпись имеет верную цепочку сертификата
 
-    public override string ToString() => $"{SignatureVerifyResultString}, {CertificateVerifyResultString.ToLower()}";
+    public override string ToString() => $"{SignatureVerifyResultString}, {CertificateVerifyResultString?.ToLower()}";
 
     public string ToTechnicalResultString()
     {

@@ -378,9 +378,9 @@ namespace Briraria.Carma.Cryptography.Client
 
         public static ServiceRegInfo Deserialize(byte[] dataBytes)
         {
-            // Decodes the entire buffer as UTF-8, including any bytes after the JSON text.
+            // Decodes the buffer as UTF-8 and drops the zero bytes that fill the view after the JSON text.
             return System.Text.Json.JsonSerializer.Deserialize<ServiceRegInfo>(
-                System.Text.Encoding.UTF8.GetString(dataBytes))!;
+                System.Text.Encoding.UTF8.GetString(dataBytes).TrimEnd('\0'))!;
         }
 
         public static ServiceRegInfo Load(string mmfObjectName)

@@ -102,6 +102,11 @@ public class BuildTests
         var client = new CarmaClient("http://127.0.0.1:1", "SERVER=\"http://127.0.0.1:9999/carma\";LOGMODE=\"NO\"");
         Assert.Equal("http://127.0.0.1:9999/carma", client.UrlAddress);
         Assert.Contains("CLIENT_ID=" + client.ClientId, client.InitString);
+
+        // the service's registration block: JSON followed by zero bytes up to the view's size
+        var block = new byte[65536];
+        Encoding.UTF8.GetBytes("{\"connectionPoints\":[{\"protocol\":\"http\",\"url\":\"http://localhost:8080\"}]}").CopyTo(block, 0);
+        Assert.Equal("http://localhost:8080", ServiceRegInfo.Deserialize(block).GetConnectionPoint("http").url);
     }
 
     [Fact]

@@ -60,11 +60,13 @@ public class EncryptionTests(ServiceFixture service)
         var client = Client();
         string[] recipients = [a.Thumbprint, b.Thumbprint];
         var dataFile = TempFile(Data);
+        var fromFile = client.Encrypt(dataFile, null, recipients);
+        using (new FileStream(dataFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } // closed again
         byte[][] encrypted =
         [
             client.Encrypt(Data, service.User.Thumbprint, recipients),
             client.Encrypt(new MemoryStream(Data), null, recipients),
-            client.Encrypt(dataFile, null, recipients),
+            fromFile,
             Bytes(client.EncryptStream(new MemoryStream(Data), null, recipients)),
             Bytes(client.EncryptStream(dataFile, null, recipients)),
             Bytes(await client.EncryptStreamAsync(new MemoryStream(Data), null, recipients)),

@@ -49,6 +49,7 @@ public class SigningTests(ServiceFixture service)
         CheckedByDotNet(attached, true);
         CheckedByDotNet(Bytes(await client.SignAsync(CertInclude.endUser, true, attached, Id, null, null, In(Data))), true, signers: 2);
         CheckedByDotNet(Bytes(await client.SignAsync(CertInclude.FullChain, false, [], Id, null, null, In(Data))), false);
+        CheckedByDotNet(Bytes(await client.SignAsync(CertInclude.No, true, [], Id, null, null, In(Data))), true);
 
         // certificates carried: none, the signer's, the chain
         int Certs(CertInclude include) { var cms = new SignedCms(); cms.Decode(client.Sign2(Data, null, Id, include, true)); return cms.Certificates.Count; }
@@ -112,6 +113,13 @@ public class SigningTests(ServiceFixture service)
         Assert.False(client.GetSignInfo(In(Data), detached)[0].IsAttached);
         Assert.True(client.GetSignInfo(attached)[0].IsAttached);
         Assert.False(client.GetSignInfo(In("changed"u8.ToArray()), detached)[0].VerifyResult.IsSignValid);
+
+        // parsing again what GenerateDictionary gives, a day-first time and an unset time
+        var copy = SignInfo.ParseDictionary(infos[0][0].GenerateDictionary());
+        Assert.Equal((infos[0][0].SignTimeUTC, "the comment"), (copy.SignTimeUTC, copy.Comment));
+        Assert.Equal(new DateTime(2025, 9, 24, 14, 59, 51, DateTimeKind.Utc), SignInfo.ParseDictionary(new() { ["SignTimeUTC"] = "24/09/2025 14:59:51" }).SignTimeUTC);
+        Assert.Null(SignInfo.ParseDictionary(new() { ["SignTimeUTC"] = null }).SignTimeUTC);
+        Assert.Equal(", ", new VerifyResult().ToString());
     }
 
     [Fact]

@@ -40,7 +40,7 @@ internal static class ParserHelper
         // Грубая эвристика: yyyy-MM-dd — ISO (Invariant), dd.MM.yyyy — RU, dd/MM/yyyy — EN
         if (s.Contains('-')) return CultureInfo.InvariantCulture; // ISO 8601
         if (s.Contains('.')) return new CultureInfo("ru-RU", false);     // 24.09.2025 14:59:51
-        if (s.Contains('/')) return new CultureInfo("en-US", false);     // 24/09/2025 ...
+        if (s.Contains('/')) return new CultureInfo("en-GB", false);     // 24/09/2025 ...
         return CultureInfo.InvariantCulture;
     }
 
