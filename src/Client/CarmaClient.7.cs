@@ -115,7 +115,7 @@ namespace Briraria.Carma.Cryptography.Client
                 throw new System.IO.FileNotFoundException(dataFilename);
             if(!string.IsNullOrEmpty(signatureFilename) && !System.IO.File.Exists(signatureFilename))
                 throw new System.IO.FileNotFoundException(signatureFilename);
-            byte[] signature = System.IO.File.ReadAllBytes(signatureFilename);
+            byte[] signature = string.IsNullOrEmpty(signatureFilename) ? null : System.IO.File.ReadAllBytes(signatureFilename);
             using(System.IO.Stream stream = 
                   new System.IO.FileStream(dataFilename, System.IO.FileMode.Open, FileAccess.Read,System.IO.FileShare.Read))
             {

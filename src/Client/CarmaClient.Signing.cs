@@ -23,7 +23,7 @@ namespace Briraria.Carma.Cryptography.Client
             var mul_sign = new
             {
                 signatures = signature,
-                data = data == null ? null : Convert.ToBase64String(Helpers.DataStreamHelper.ReadAllBytes(data))
+                data = data == null ? null : Convert.ToBase64String(await Helpers.DataStreamHelper.ReadAllBytesAsync(data))
             };
 
             dynamic requestObj = GetRequestObj(caMode.mode_decode, false);

@@ -28,7 +28,7 @@ namespace Briraria.Carma.Cryptography.Client
         private long dataLength = 0;
         /// <summary>
         /// Tracks the cursor apart from the inner stream: reads and writes advance it, and Seek
-        /// sets it to the inner stream's result.
+        /// (which the Position setter calls) sets it to the inner stream's result.
         /// </summary>
         private long position;
         /// <summary>
@@ -86,6 +86,7 @@ namespace Briraria.Carma.Cryptography.Client
             get => position;
             set
             {
+                Seek(value, SeekOrigin.Begin);
             }
         }
 

@@ -54,6 +54,8 @@ public class CertTests(ServiceFixture service)
         Assert.Equal(X509ChainStatusFlags.NoError, info.ValidityStatus);
         Assert.Equal(service.Ca.Thumbprint, info.IssuerCert.CertId);
         Assert.False(info.IssuerCert.HasPrivateKey);
+        // a version sent as a JSON number
+        Assert.Equal(3, CertInfo.ParseDictionary(new() { ["Version"] = 3L, ["ValidFromUTC"] = "2025-01-01T00:00:00Z", ["ValidToUTC"] = "2026-01-01T00:00:00Z" }).Version);
 
         string[] ids = [user.Thumbprint, service.Ca.Thumbprint];
         Assert.Equal(ids, client.GetCertInfoMulty(ids).Select(i => i.CertId));

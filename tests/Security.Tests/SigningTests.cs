@@ -42,6 +42,10 @@ public class SigningTests(ServiceFixture service)
         CheckedByDotNet(client.Sign2(In(Data), null, Id, CertInclude.endUser, true), true);
         CheckedByDotNet(client.Sign2(dataFile, null, Id, CertInclude.FullChain, true), true);
         CheckedByDotNet(Bytes(client.Sign2Stream(In(Data), null, Id, CertInclude.No, false)), false);
+        var output = client.Sign2Stream(In(Data), null, Id, CertInclude.No, false);
+        var read = Bytes(output);
+        output.Position = 0;
+        Assert.Equal(read, Bytes(output));
         CheckedByDotNet(Bytes(await client.Sign2StreamAsync(In(Data), null, Id, CertInclude.FullChain, true)), true);
         CheckedByDotNet(Bytes(await client.ProduceSignatureResponseStreamAsync(In(Data), true, null, Id, "c", "u", CertInclude.FullChain, default)), true);
         CheckedByDotNet(Bytes(await client.RequestStreamSignatureAsync(Id, null, In(Data), default)), false);
@@ -113,6 +117,9 @@ public class SigningTests(ServiceFixture service)
         Assert.False(client.GetSignInfo(In(Data), detached)[0].IsAttached);
         Assert.True(client.GetSignInfo(attached)[0].IsAttached);
         Assert.False(client.GetSignInfo(In("changed"u8.ToArray()), detached)[0].VerifyResult.IsSignValid);
+        var input = In(Data);
+        await client.DecodeMultiformDataCMS(detached, input);
+        Assert.True(input.CanRead); // the caller's stream stays open
 
         // parsing again what GenerateDictionary gives, a day-first time and an unset time
         var copy = SignInfo.ParseDictionary(infos[0][0].GenerateDictionary());
@@ -214,6 +221,7 @@ public class SigningTests(ServiceFixture service)
         client.ShowSign(In(attached));
         client.ShowSign(Data, detached);
         client.ShowSign(TempFile(Data), TempFile(detached));
+        client.ShowSign(TempFile(attached), null);
         client.ShowSignMulty(In(Data), [detached, client.Sign(Data, Id)]);
         Assert.Throws<FileNotFoundException>(() => client.ShowSign(TempFile(Data), "missing.sig"));
         Assert.Throws<CarmaServiceException>(() => client.ShowSign(Data, [1, 2, 3]));

@@ -129,7 +129,11 @@ internal static class SerializableHelper
         var result = new Dictionary<string, string>();
 
         if (value is string str)
-            result = str.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).ToDictionary(k => k.Split('=')[0], k => k.Split('=')[1]);
+        {
+            // Значение может содержать '='; повторный ключ (OU, DC) перезаписывается
+            foreach (var pair in str.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Select(k => k.Split('=', 2)).Where(p => p.Length == 2))
+                result[pair[0]] = pair[1];
+        }
         else if (value is Dictionary<string, string> dict)
             result = dict;
         else if (value is Dictionary<string, object> objDict)
@@ -164,6 +168,7 @@ internal static class SerializableHelper
     {
         if (value == null) return 0;
         if (value is int i) return i;
+        if (value is long l) return (int)l;
         if (value is string s && int.TryParse(Regex.Replace(s, @"\D", string.Empty), out int num))
             return num;
         return 0;
