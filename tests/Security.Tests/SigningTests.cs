@@ -41,9 +41,9 @@ public class SigningTests(ServiceFixture service)
         CheckedByDotNet(client.Sign2(Data, null, Id, CertInclude.FullChain, true), true);
         CheckedByDotNet(client.Sign2(In(Data), null, Id, CertInclude.endUser, true), true);
         CheckedByDotNet(client.Sign2(dataFile, null, Id, CertInclude.FullChain, true), true);
-        CheckedByDotNet(Bytes(client.Sign2Stream(In(Data), null, Id, CertInclude.No, false)), false);
         var output = client.Sign2Stream(In(Data), null, Id, CertInclude.No, false);
         var read = Bytes(output);
+        CheckedByDotNet(read, false);
         output.Position = 0;
         Assert.Equal(read, Bytes(output));
         CheckedByDotNet(Bytes(await client.Sign2StreamAsync(In(Data), null, Id, CertInclude.FullChain, true)), true);
@@ -93,6 +93,7 @@ public class SigningTests(ServiceFixture service)
     {
         var client = service.NewContext().CarmaClient;
         var before = DateTime.UtcNow.AddSeconds(-1);
+        var input = In(Data);
         var detached = client.Sign2(Data, null, Id, CertInclude.FullChain, false, comment: "the comment", uri: "urn:doc");
         var attached = client.Sign2(Data, null, Id, CertInclude.No, true, comment: "the comment", uri: "urn:doc");
         var infos = new[]
@@ -101,7 +102,7 @@ public class SigningTests(ServiceFixture service)
             client.GetSignInfo(TempFile(Data), TempFile(detached)), client.GetSignInfo(null, TempFile(attached)),
             await client.GetSignInfoAsync(attached), await client.GetSignInfoAsync(In(Data), detached),
             await client.RetrieveInfo(detached, In(Data), default), await client.RetrieveInfo(null, In(attached), default),
-            await client.DecodeMultiformDataCMS(detached, In(Data)), await client.DecodeMultiformDataCMS(attached),
+            await client.DecodeMultiformDataCMS(detached, input), await client.DecodeMultiformDataCMS(attached),
         };
         Assert.All(infos, i =>
         {
@@ -117,9 +118,7 @@ public class SigningTests(ServiceFixture service)
         Assert.False(client.GetSignInfo(In(Data), detached)[0].IsAttached);
         Assert.True(client.GetSignInfo(attached)[0].IsAttached);
         Assert.False(client.GetSignInfo(In("changed"u8.ToArray()), detached)[0].VerifyResult.IsSignValid);
-        var input = In(Data);
-        await client.DecodeMultiformDataCMS(detached, input);
-        Assert.True(input.CanRead); // the caller's stream stays open
+        Assert.True(input.CanRead); // DecodeMultiformDataCMS leaves the caller's stream open
 
         // parsing again what GenerateDictionary gives, a day-first time and an unset time
         var copy = SignInfo.ParseDictionary(infos[0][0].GenerateDictionary());
