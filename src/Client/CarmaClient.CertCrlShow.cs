@@ -49,7 +49,7 @@ namespace Briraria.Carma.Cryptography.Client
             var requestObj = GetRequestObj(mode);
             dynamic responseObj = RequestJsonBin(requestObj, cert);
 
-            return (((object[])JsonSerializer.Deserialize<object[]>(responseObj.GetProperty("certInfos").GetRawText()))).Select(p => CertInfo.ParseDictionary(((JsonElement)p).ToDictionaryRecursive())).ToArray();
+            return ((object[])JsonSerializer.Deserialize<object[]>(responseObj.GetProperty("certInfos").GetRawText())).Select(p => CertInfo.ParseDictionary(((JsonElement)p).ToDictionaryRecursive())).ToArray();
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace Briraria.Carma.Cryptography.Client
             var requestObj = GetRequestObj(mode);
             dynamic responseObj = await RequestJsonBinAsync(requestObj, cert,token);
 
-            return (((object[])JsonSerializer.Deserialize<object[]>(responseObj.GetProperty("certInfos").GetRawText()))).Select(p => CertInfo.ParseDictionary(((JsonElement)p).ToDictionaryRecursive())).ToArray();
+            return ((object[])JsonSerializer.Deserialize<object[]>(responseObj.GetProperty("certInfos").GetRawText())).Select(p => CertInfo.ParseDictionary(((JsonElement)p).ToDictionaryRecursive())).ToArray();
         }
 
         /// <summary>
@@ -98,8 +98,8 @@ namespace Briraria.Carma.Cryptography.Client
         /// <param name="zip">The zip.</param>
         public void Import(byte[] zip)
         {
-            dynamic data = GetRequestObj(caMode.mode_import);
-            RequestJsonBin(data, zip);
+            dynamic request = GetRequestObj(caMode.mode_import);
+            RequestJsonBin(request, zip);
         }
 
         public void ShowCert2(string certId)

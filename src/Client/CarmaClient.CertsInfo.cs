@@ -15,25 +15,25 @@ namespace Briraria.Carma.Cryptography.Client
     {
         public async Task<CertInfo[]> GetCertsInfoAsync(string[] certIds, bool checkValidity, CancellationToken token)
         {
-            dynamic obj = GetRequestObj(caMode.mode_getcertinfo2multy);
-            obj.senderCertId = string.Join(";", certIds);
-            obj.needExtraction = checkValidity;
+            dynamic request = GetRequestObj(caMode.mode_getcertinfo2multy);
+            request.senderCertId = string.Join(";", certIds);
+            request.needExtraction = checkValidity;
 
-            var response = await RequestJsonAsync(obj, token).ConfigureAwait(false);
+            var response = await RequestJsonAsync(request, token).ConfigureAwait(false);
             object[] certInfosElements = JsonSerializer.Deserialize<object[]>(response.GetProperty("certInfos").GetRawText());
-            var lst = new List<CertInfo>();
+            var certInfos = new List<CertInfo>();
             foreach(var certInfoElement in certInfosElements)
             {
                 try
                 {
-                    var infoElement = SJsonConverter.ToDictionaryRecursive((JsonElement)certInfoElement);
-                    var certInfo = CertInfo.ParseDictionary(infoElement);
-                    lst.Add(certInfo);
+                    var infoDictionary = SJsonConverter.ToDictionaryRecursive((JsonElement)certInfoElement);
+                    var certInfo = CertInfo.ParseDictionary(infoDictionary);
+                    certInfos.Add(certInfo);
                 }
                 catch (InvalidOperationException) { } //расшифровка падает иногда с ошибкой, но всю информацию мы все равно собираем - доберем таким образом
                 catch (NeedCertException) { }
             }
-            return lst.ToArray();
+            return certInfos.ToArray();
         }
     }
 }

@@ -22,10 +22,10 @@ namespace Briraria.Carma.Cryptography.Client
 
 			try
 			{
-				using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(5000));
-				object? resultText = await RequestJsonAsync(request, cts.Token);
+				using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(PingRequestTimeoutMs));
+				object? response = await RequestJsonAsync(request, cts.Token);
 
-				if (resultText == null)
+				if (response == null)
 				{
 					return (false, "Сервис CARMA не доступен");
 				}
@@ -59,11 +59,9 @@ namespace Briraria.Carma.Cryptography.Client
 
 			var certInfos = json.GetProperty("certInfos");
 			object[] items = JsonSerializer.Deserialize<object[]>(certInfos.GetRawText());
-			CertInfo[] result = items
+			return items
 				.Select(p => CertInfo.ParseDictionary(SJsonConverter.ToDictionaryRecursive((JsonElement)p)))
 				.ToArray();
-
-			return result;
 		}
 
 

@@ -25,9 +25,7 @@ public partial class CarmaClient : CarmaClientBase
         if (!string.IsNullOrEmpty(uri))
             request.uri = uri;
 
-        Stream result = await RequestJsonStreamOutputStreamAsync(request, data, token).ConfigureAwait(false);
-
-        return result;
+        return await RequestJsonStreamOutputStreamAsync(request, data, token).ConfigureAwait(false);
     }
 
     public async Task<Stream> ProduceEncryptResponseStreamAsync(string certId, byte[] attrCert, Stream data, CancellationToken token)
@@ -38,7 +36,6 @@ public partial class CarmaClient : CarmaClientBase
         request.encryptCertId = certId;
         request.recipientAttrCerts = Convert.ToBase64String(attrCert);
 
-        var result = await RequestJsonStreamOutputStreamAsync(request, data, token);
-        return result;
+        return await RequestJsonStreamOutputStreamAsync(request, data, token);
     }
 }

@@ -77,9 +77,7 @@ namespace Briraria.Carma.Cryptography.Client
             // Always multiple recipients (at least one)
             request.recipientCertId = string.Join(";", recipientsCertIds);
 
-            Stream stream = await RequestJsonStreamOutputStreamAsync(request, data, token).ConfigureAwait(false);
-
-            return stream;
+            return await RequestJsonStreamOutputStreamAsync(request, data, token).ConfigureAwait(false);
         }
 
         /// <summary>

@@ -50,10 +50,7 @@ namespace Briraria.Carma.Cryptography.Client
             dynamic request = GetRequestObj(caMode.mode_stream_encryptsimple, false);
             (request as IDictionary<string, object>).Add("params", secret);
 
-            Stream output;
-            output = await RequestJsonStreamOutputStreamAsync(request, dataStream, token).ConfigureAwait(continueOnCapturedContext: false);
-
-            return output;
+            return await RequestJsonStreamOutputStreamAsync(request, dataStream, token).ConfigureAwait(continueOnCapturedContext: false);
         }
 
 
@@ -83,8 +80,7 @@ namespace Briraria.Carma.Cryptography.Client
             dynamic request = GetRequestObj(caMode.mode_encryptsimple, false);
             (request as IDictionary<string, object>).Add("params", secret);
 
-            dynamic output;
-            output = await RequestJsonBinOutputDataAsync(request, data, token).ConfigureAwait(continueOnCapturedContext: false);
+            byte[] output = await RequestJsonBinOutputDataAsync(request, data, token).ConfigureAwait(continueOnCapturedContext: false);
 
             return new MemoryStream(output);
         }

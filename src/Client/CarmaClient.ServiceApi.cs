@@ -157,8 +157,7 @@ public partial class CarmaClient : CarmaClientBase
         RequestJsonBinOutputData(request, timeStamp, out outSign);
 
         using var doc = System.Text.Json.JsonDocument.Parse(Encoding.Unicode.GetString(outSign).TrimEnd('\0').Trim().Trim('\uFEFF'));
-        TstInfo tstInfo = TstInfo.ParseDictionary(SJsonConverter.ToDictionaryRecursive(doc.RootElement));
-        return tstInfo;
+        return TstInfo.ParseDictionary(SJsonConverter.ToDictionaryRecursive(doc.RootElement));
     }
 
     /// <summary>

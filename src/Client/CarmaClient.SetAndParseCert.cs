@@ -16,45 +16,40 @@ namespace Briraria.Carma.Cryptography.Client
     {
         public  string[] GetRecipientsList(byte[] encodedData)
         {
-            var retobj = GetRequestObj(caMode.mode_getreciplist, false);
+            var request = GetRequestObj(caMode.mode_getreciplist, false);
             
-            var jresp = RequestJsonBin(retobj, encodedData);
-            var resp = JsonSerializer.Deserialize<string[]>(jresp.GetProperty("certificates").GetRawText());
-            return resp;
+            var jresp = RequestJsonBin(request, encodedData);
+            return JsonSerializer.Deserialize<string[]>(jresp.GetProperty("certificates").GetRawText());
         }
         public async  Task<string[]> GetRecipientsListAsync(Stream streamData, CancellationToken token = default)
         {
-            var retobj = GetRequestObj(caMode.mode_getreciplist, false);
+            var request = GetRequestObj(caMode.mode_getreciplist, false);
             
-            var jresp = await RequestJsonBinAsync(retobj, streamData, token: token);
-            var resp = JsonSerializer.Deserialize<string[]>(jresp.GetProperty("certificates").GetRawText());
-            return resp;
+            var jresp = await RequestJsonBinAsync(request, streamData, token: token);
+            return JsonSerializer.Deserialize<string[]>(jresp.GetProperty("certificates").GetRawText());
         }
         public  CertInfo[] SetCertWithPrivateKey(byte[] cert, string password)
         {
-            var retobj = GetRequestObj(caMode.mode_setcertpk, false);
+            var request = GetRequestObj(caMode.mode_setcertpk, false);
             if (!string.IsNullOrEmpty(password))
-                (retobj as IDictionary<String, Object>).Add("params", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(password)));
-            var jresp = RequestJsonBin(retobj, cert);
+                (request as IDictionary<String, Object>).Add("params", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(password)));
+            var jresp = RequestJsonBin(request, cert);
             object[] resp = JsonSerializer.Deserialize<object[]>(jresp.GetProperty("certInfos").GetRawText());
-            var rstack = resp.Select(p => CertInfo.ParseDictionary(((JsonElement)p).ToDictionaryRecursive())).ToArray();
-            return rstack;
+            return resp.Select(p => CertInfo.ParseDictionary(((JsonElement)p).ToDictionaryRecursive())).ToArray();
         }
         public  CertInfo[] SetCert2(byte[] cert)
         {
-            var retobj = GetRequestObj(caMode.mode_setcert2, false);
-            var jresp = RequestJsonBin(retobj, cert);
+            var request = GetRequestObj(caMode.mode_setcert2, false);
+            var jresp = RequestJsonBin(request, cert);
             object[] resp = JsonSerializer.Deserialize<object[]>(jresp.GetProperty("certInfos").GetRawText());
-            var rstack = resp.Select(p => CertInfo.ParseDictionary(((JsonElement)p).ToDictionaryRecursive())).ToArray();
-            return rstack;
+            return resp.Select(p => CertInfo.ParseDictionary(((JsonElement)p).ToDictionaryRecursive())).ToArray();
         }
         public async  Task<CertInfo[]> SetCert2Async(byte[] cert, CancellationToken token = default)
         {
-            var retobj = GetRequestObj(caMode.mode_setcert2, false);
-            var jresp = await RequestJsonBinAsync(retobj, cert, token);
+            var request = GetRequestObj(caMode.mode_setcert2, false);
+            var jresp = await RequestJsonBinAsync(request, cert, token);
             object[] resp = JsonSerializer.Deserialize<object[]>(jresp.GetProperty("certInfos").GetRawText());
-            var rstack = resp.Select(p => CertInfo.ParseDictionary((p as JsonElement?).Value.ToDictionaryRecursive())).ToArray();
-            return rstack;
+            return resp.Select(p => CertInfo.ParseDictionary(((JsonElement)p).ToDictionaryRecursive())).ToArray();
         }
         public  CertInfo[] ParseCert(byte[] cert)
         {
@@ -66,18 +61,16 @@ namespace Briraria.Carma.Cryptography.Client
         }
         public  AttrCertInfo ParseAttrCert(byte[] cert)
         {
-            var retobj = GetRequestObj(caMode.mode_parseAttrCert, false);
+            var request = GetRequestObj(caMode.mode_parseAttrCert, false);
             
-            var jresp = RequestJsonBin(retobj, cert);
-            var certinfo = AttrCertInfo.ParseDictionary(((JsonElement)jresp.GetProperty("attrCertInfo")).ToDictionaryRecursive());
-            return certinfo;
+            var jresp = RequestJsonBin(request, cert);
+            return AttrCertInfo.ParseDictionary(((JsonElement)jresp.GetProperty("attrCertInfo")).ToDictionaryRecursive());
         }
         public async  Task<AttrCertInfo> ParseAttrCertAsync(byte[] cert, CancellationToken token = default)
         {
-            var retobj = GetRequestObj(caMode.mode_parseAttrCert, false);
-            var jresp = await RequestJsonBinAsync(retobj, cert, token: token);
-            var certinfo = AttrCertInfo.ParseDictionary((jresp.GetProperty("attrCertInfo") as JsonElement?).Value.ToDictionaryRecursive());
-            return certinfo;
+            var request = GetRequestObj(caMode.mode_parseAttrCert, false);
+            var jresp = await RequestJsonBinAsync(request, cert, token: token);
+            return AttrCertInfo.ParseDictionary(((JsonElement)jresp.GetProperty("attrCertInfo")).ToDictionaryRecursive());
         }
     }
 }

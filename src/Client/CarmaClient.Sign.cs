@@ -69,7 +69,7 @@ public partial class CarmaClient : CarmaClientBase
         return await ExecuteRequestAsync(async () =>
         {
             var reqObj = GetRequestObjStream(caMode.mode_streamsign);
-            reqObj.certInclude = (int)certInclude;
+            reqObj.certInclude = certInclude;
             reqObj.isAttached = isAttached;
 
             if (!isAttached && signature != null && signature.Length > 0)
@@ -197,16 +197,14 @@ public partial class CarmaClient : CarmaClientBase
         try
         {
             var reqObj = GetRequestObjStream(caMode.mode_streamsign);
-            reqObj.certInclude = (int)CertInclude.FullChain;
+            reqObj.certInclude = CertInclude.FullChain;
             reqObj.isAttached = false;
 
             reqObj.senderCertId = certId;
             reqObj.attrCert = Convert.ToBase64String(attrCert);
 
 
-            var stream = await RequestJsonStreamOutputStreamAsync(reqObj, data, token).ConfigureAwait(false);
-
-            return stream;
+            return await RequestJsonStreamOutputStreamAsync(reqObj, data, token).ConfigureAwait(false);
         }
         catch
         {

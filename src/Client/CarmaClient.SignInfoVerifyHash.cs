@@ -30,7 +30,7 @@ namespace Briraria.Carma.Cryptography.Client
 
             dynamic rawData = this.RequestJsonBinStreamOutputData(dynObj, data);
 
-            object[] signInfos = (object[])JsonSerializer.Deserialize<object[]>(rawData.GetProperty("signInfo").GetRawText());
+            object[] signInfos = JsonSerializer.Deserialize<object[]>(rawData.GetProperty("signInfo").GetRawText());
 
             return signInfos.Select(p => SignInfo.ParseDictionary(((JsonElement)p).ToDictionaryRecursive())).ToArray();
         }

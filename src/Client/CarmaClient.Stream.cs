@@ -32,12 +32,10 @@ public partial class CarmaClient : CarmaClientBase
         var requestObj = GetRequestObjStream(caMode.mode_streammultyenc);
         requestObj.recipientCertId = recipientCertId;
 
-        Stream ioResponseStream = await this.RequestJsonStreamOutputStreamAsync(
+        return await this.RequestJsonStreamOutputStreamAsync(
             requestObj,
             data,
             token).ConfigureAwait(false);
-
-        return ioResponseStream;
     }
 
 }

@@ -194,19 +194,19 @@ namespace Briraria.Carma.Cryptography.Client
 				}
 
 				// Разбиваем строку на параметры
-				var parsedSrtingCollection = initStr.Split(new[] { ';' });
+				var parsedStringCollection = initStr.Split(new[] { ';' });
 
 				var argDictionary = new Dictionary<string, string>();
 
 				// Разбиваем каждый параметр на ключ-значение
-				foreach (string arg in parsedSrtingCollection)
+				foreach (string arg in parsedStringCollection)
 				{
 					if (!String.IsNullOrEmpty(arg))
 					{
-						var tmpArr = arg.Split(new[] { '=' }, 2);
+						var keyValue = arg.Split(new[] { '=' }, 2);
 
-						var key = tmpArr[0];
-						var value = tmpArr[1];
+						var key = keyValue[0];
+						var value = keyValue[1];
 
 						if (key == "SERVER")
 						{
@@ -239,20 +239,20 @@ namespace Briraria.Carma.Cryptography.Client
 
 		internal dynamic GetRequestObj(caMode mode, bool streamed = false)
 		{
-			dynamic o = new ExpandoObject();
+			dynamic request = new ExpandoObject();
 
-			o.mode = mode;
-			o.clientId = ClientId;
-			o.currentStores = _currentStores.ToArray();
-			o.extInitParams = (_extInitParams ?? string.Empty);
+			request.mode = mode;
+			request.clientId = ClientId;
+			request.currentStores = _currentStores.ToArray();
+			request.extInitParams = (_extInitParams ?? string.Empty);
 
 			if (streamed)
 			{
-				o.streamId = 0;
-				o.streamFinalChunk = false;
+				request.streamId = 0;
+				request.streamFinalChunk = false;
 			}
 
-			return o;
+			return request;
 		}
 		internal dynamic GetRequestObjStream(caMode mode)
 		{
@@ -335,16 +335,16 @@ namespace Briraria.Carma.Cryptography.Client
 				using (CarmaRequest.CarmaRequest request = CarmaRequest.CarmaRequest.Create(_url, _accessToken))
 				{
 					request.Method = "GET";
-					using (CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(5000)))
+					using (CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(PingRequestTimeoutMs)))
 					{
-						string conent;
+						string content;
 
 						using (Stream s = request.GetResponseStream(cts.Token))
 						{
 							using var sr = new StreamReader(s);
-							conent = sr.ReadToEnd();
+							content = sr.ReadToEnd();
 						}
-						var responsePacket = System.Text.Json.JsonSerializer.Deserialize<dynamic>(conent);
+						var responsePacket = System.Text.Json.JsonSerializer.Deserialize<dynamic>(content);
 						var version = (string)responsePacket.GetProperty("carmaVersion").GetString();
 						if (Version.Parse(MinimumRequiredVersion) > Version.Parse(version))
 							throw new Exception(String.Format("Клиент не поддерживает версию сервиса КАРМА ({0}). Необходима версия не ниже {1}",
