@@ -225,7 +225,7 @@ namespace Briraria.Carma.Cryptography.Client
 			}
 			certInfo.ValidToUTC = ParserHelper.ParseUtcDateTime(dictionary["ValidToUTC"].ToString());
 			certInfo.ValidTo = certInfo.ValidToUTC.ToLocalTime();
-			certInfo.PublicKey = ParsePablicKey(dictionary);
+			certInfo.PublicKey = ParsePublicKey(dictionary);
 			certInfo.HashAlgs = ParseHashAlgs(dictionary);
 			if (dictionary.ContainsKey("X500NameDescription"))
 			{
@@ -308,24 +308,24 @@ namespace Briraria.Carma.Cryptography.Client
 		/// <returns></returns>
 		private static Oid[] ParseHashAlgs(Dictionary<string, object> dictionary)
 		{
-			if (!(dictionary.TryGetValue("PublicKeyHashAlgs", out object algorithmsResult) && algorithmsResult is string strAlgs))
+			if (!(dictionary.TryGetValue("PublicKeyHashAlgs", out object hashAlgsValue) && hashAlgsValue is string strAlgs))
 			{
 				return Array.Empty<Oid>();
 			}
 
-			string[] array = strAlgs.Split(new string[1] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-			List<Oid> list = new List<Oid>(array.Length);
-			foreach (string oidFriendlyString in array)
+			string[] lines = strAlgs.Split(new string[1] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+			List<Oid> hashAlgs = new List<Oid>(lines.Length);
+			foreach (string oidFriendlyString in lines)
 			{
-				int num = oidFriendlyString.IndexOf(" (", StringComparison.Ordinal);
-				string value = ((num > 0) ? oidFriendlyString.Substring(0, num) : oidFriendlyString);
+				int bracketIndex = oidFriendlyString.IndexOf(" (", StringComparison.Ordinal);
+				string value = ((bracketIndex > 0) ? oidFriendlyString.Substring(0, bracketIndex) : oidFriendlyString);
 				if (!string.IsNullOrEmpty(value))
 				{
-					list.Add(new Oid(value.Trim()));
+					hashAlgs.Add(new Oid(value.Trim()));
 				}
 			}
 
-			return list.ToArray();
+			return hashAlgs.ToArray();
 		}
 
 		/// <summary>
@@ -333,7 +333,7 @@ namespace Briraria.Carma.Cryptography.Client
 		/// </summary>
 		/// <param name="dictionary"></param>
 		/// <returns></returns>
-		private static PublicKey ParsePablicKey(Dictionary<string, object> dictionary)
+		private static PublicKey ParsePublicKey(Dictionary<string, object> dictionary)
 		{
 			if (dictionary.ContainsKey("PublicKeyAlg") && dictionary.ContainsKey("PublicKey") && dictionary.ContainsKey("PublicKeyParams"))
 			{
@@ -343,10 +343,10 @@ namespace Briraria.Carma.Cryptography.Client
 				if (!string.IsNullOrEmpty(strPublicKeyAlg) && !string.IsNullOrEmpty(strPublicKey) && !string.IsNullOrEmpty(strPublicKeyParams))
 				{
 					Oid oid;
-					int num = strPublicKeyAlg.IndexOf(" (", StringComparison.Ordinal);
-					if (num > 0)
+					int bracketIndex = strPublicKeyAlg.IndexOf(" (", StringComparison.Ordinal);
+					if (bracketIndex > 0)
 					{
-						oid = new Oid(strPublicKeyAlg.Substring(0, num));
+						oid = new Oid(strPublicKeyAlg.Substring(0, bracketIndex));
 					}
 					else
 					{

@@ -144,7 +144,7 @@ namespace Briraria.Carma.Cryptography.Client
 				signInfo.SourceDictionary["SignTime"] = signInfo.SignTime;
 				signInfo.SourceDictionary["SignTimeUTC"] = signInfo.SignTimeUTC;
 			}
-			signInfo.TstInfo = signInfo.Extensions.FirstOrDefault(ex => ex.OID == "1.2.840.113549.1.9.16.2.14")?.ToTstInfo();
+			signInfo.TstInfo = signInfo.Extensions.FirstOrDefault(ext => ext.OID == CarmaCMSSignatureExtension.TimeStampExtensionOID)?.ToTstInfo();
 			signInfo.SourceDictionary["TstInfo"] = signInfo.TstInfo;
 
 			FixDictionary(signInfo);

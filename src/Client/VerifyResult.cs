@@ -15,9 +15,9 @@ public class VerifyResult
 
     public string CertificateVerifyResultString { get; set; }  // Перевод статуса проверки сертификата
 
-    public bool IsSignValid => SignatureVerifyResult == 0;  // Подпись верна
+    public bool IsSignValid => SignatureVerifyResult == NO_ERROR;  // Подпись верна
 
-    public bool IsCertValid => CertificateVerifyResult == 0;  // Подпись имеет верную цепочку сертификата
+    public bool IsCertValid => CertificateVerifyResult == NO_ERROR;  // Подпись имеет верную цепочку сертификата
 
     public override string ToString() => $"{SignatureVerifyResultString}, {CertificateVerifyResultString?.ToLower()}";
 

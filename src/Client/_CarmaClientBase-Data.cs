@@ -408,10 +408,10 @@ namespace Briraria.Carma.Cryptography.Client
             // Opens an existing mapping and never creates one; the view spans the full constant
             // size from offset 0.
             using (var mmf = System.IO.MemoryMappedFiles.MemoryMappedFile.OpenExisting(mmfObjectFullPath))
-            using (var accessor = mmf.CreateViewStream(0, MMF_OBJECT_SIZE))
+            using (var viewStream = mmf.CreateViewStream(0, MMF_OBJECT_SIZE))
             {
                 var dataBytes = new byte[MMF_OBJECT_SIZE];
-                accessor.Read(dataBytes, 0, MMF_OBJECT_SIZE);
+                viewStream.Read(dataBytes, 0, MMF_OBJECT_SIZE);
 
                 return Deserialize(dataBytes);
             }

@@ -5,11 +5,9 @@ namespace Briraria.Carma.Cryptography.Client.Extensions;
 
 internal static class TstInfoExtensions
 {
-    // Идентификатор вашего расширения, внутри которого лежит TSTInfo в «CSV-like» формате
-    private const string TImeStampExtensionOID = "1.2.840.113549.1.9.16.2.14";
     public static TstInfo? ToTstInfo(this CarmaCMSSignatureExtension ext)
     {
-        if (ext?.Data == null || ext.OID != TImeStampExtensionOID)
+        if (ext?.Data == null || ext.OID != CarmaCMSSignatureExtension.TimeStampExtensionOID)
             return null;
 
         var base64 = (string)ext.Data!;
@@ -30,7 +28,7 @@ internal static class TstInfoExtensions
             dict[key] = val;
         }
 
-        var tstInfo = new TstInfo
+        return new TstInfo
         {
             Version = GetOrEmpty(dict, "Version"),
             Serial = GetOrEmpty(dict, "Serial"),
@@ -43,8 +41,6 @@ internal static class TstInfoExtensions
             Tsa = GetOrEmpty(dict, "Tsa"),
             TimeStampUTC = ParserHelper.ParseUtcDateTime(GetOrEmpty(dict, "UtcTime")),
         };
-
-        return tstInfo;
     }
 
     private static string GetOrEmpty(Dictionary<string, string> map, string key)

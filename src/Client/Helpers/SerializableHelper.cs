@@ -115,10 +115,10 @@ internal static class SerializableHelper
             }
         }
 
-        var prop1 = typeof(T).GetProperty("SourceDictionary");
-        if (prop1 != null && prop1.CanWrite)
+        var sourceDictionaryProperty = typeof(T).GetProperty("SourceDictionary");
+        if (sourceDictionaryProperty != null && sourceDictionaryProperty.CanWrite)
         {
-            prop1.SetValue(obj, dictionary);
+            sourceDictionaryProperty.SetValue(obj, dictionary);
         }
 
         return obj;
@@ -208,7 +208,7 @@ internal static class SerializableHelper
 
         if (value is string str)
         {
-            if (ulong.TryParse(str, out ulong codeIf) && codeIf == 16199) return result;
+            if (ulong.TryParse(str, out ulong code) && code == 16199) return result;
 
             if (Enum.TryParse<X509ChainStatusFlags>(str, out var flags))
                 return flags;
@@ -250,8 +250,7 @@ internal static class SerializableHelper
     {
         if (value is Dictionary<string, object> dict)
         {
-            T str = ConvertDictionaryToObject<T>(dict);
-            property.SetValue(target, str);
+            property.SetValue(target, ConvertDictionaryToObject<T>(dict));
         }
     }
 
