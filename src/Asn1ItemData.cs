@@ -7,7 +7,7 @@ namespace Briraria.Carma.Cryptography
         UniversalTags tagNumber;
         string tagName;
         long headerLength;
-        long length;
+        long bytesToParseLength;
         byte[] bytesToParse;
         byte[] encodedData;
 
@@ -43,8 +43,8 @@ namespace Briraria.Carma.Cryptography
 
         public long BytesToParseLength
         {
-            get { return length; }
-            set { length = value; }
+            get { return bytesToParseLength; }
+            set { bytesToParseLength = value; }
         }
 
         public byte[] EncodedData

@@ -101,17 +101,17 @@ namespace Briraria.Carma.Cryptography
             IsAttached = true;
         }
 
-        private void ParseSignInfoArray(SignInfo[] info)
+        private void ParseSignInfoArray(SignInfo[] signInfos)
         {            
-            for (int i = 0; i < info.Length; i++)
+            for (int i = 0; i < signInfos.Length; i++)
             {
-                var id = info[i].SignId;
+                var id = signInfos[i].SignId;
                 if (string.IsNullOrEmpty(id))
                     id = Convert.ToString(i);
                 var signature = Signatures.Find(p => p.Id == id);
                 if (signature == null)
                 {
-                    CarmaCMSSignature newSig = new CarmaCMSSignature(info[i], null);
+                    CarmaCMSSignature newSig = new CarmaCMSSignature(signInfos[i], null);
                     if (string.IsNullOrEmpty(newSig.Id))
                         newSig.Id = id;
                     newSig.Container = this;
@@ -120,7 +120,7 @@ namespace Briraria.Carma.Cryptography
                 }
                 else
                 {
-                    signature.ParseCoSignatures(info[i].CoSigners);
+                    signature.ParseCoSignatures(signInfos[i].CoSigners);
                     signature.Index = i;
                 }
             }

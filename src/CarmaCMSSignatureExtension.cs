@@ -19,7 +19,7 @@ namespace Briraria.Carma.Cryptography
             CarmaCMSSignatureExtension extension;
             string OID = (string)dictionary["ExtensionOID"];
             object Data = dictionary["ExtensionInterpretedData"];
-            string InterpData = (string)dictionary["ExtensionInterpretedString"];
+            string interpretedString = (string)dictionary["ExtensionInterpretedString"];
             string ExtName = (string)dictionary["ExtensionName"];
 
             switch (OID)
@@ -36,7 +36,7 @@ namespace Briraria.Carma.Cryptography
             }
             extension.OID = OID;
             extension.Data = Data;
-            extension.IntrepetedString = InterpData;
+            extension.IntrepetedString = interpretedString;
             extension.Name = ExtName;
             extension.ParseData();
             return extension;

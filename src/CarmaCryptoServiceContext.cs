@@ -50,25 +50,24 @@ namespace Briraria.Carma.Cryptography
         public virtual void Init()
         {
             clientId = Guid.NewGuid().ToString();
-            string str = GetInitString();   
-            CarmaClient = new CarmaClient(ServerAddress, str);
+            CarmaClient = new CarmaClient(ServerAddress, GetInitString());
         }
 
         protected virtual string GetInitString()
         {
-            string str = string.Format("SERVER=\"{0}\";LOGFILE=\"{1}\";LOGMODE=\"{2}\";GSAR={3};", ServerAddress, LogFile, Enum.GetName(typeof(CarmaCryptoServiceLogMode), LogMode), GraphSignExtensionInitialImageRatio);
+            string initString = string.Format("SERVER=\"{0}\";LOGFILE=\"{1}\";LOGMODE=\"{2}\";GSAR={3};", ServerAddress, LogFile, Enum.GetName(typeof(CarmaCryptoServiceLogMode), LogMode), GraphSignExtensionInitialImageRatio);
             if (!string.IsNullOrEmpty(GraphSignExtensionInitialImageFile))
                 if (!System.IO.File.Exists(GraphSignExtensionInitialImageFile))
                     GraphSignExtensionInitialImageFile = string.Empty;
             if (!string.IsNullOrEmpty(TSPServerAddress))
-                str += string.Format("TSP_URL=\"{0}\";", TSPServerAddress);
+                initString += string.Format("TSP_URL=\"{0}\";", TSPServerAddress);
             if (!ShowGraphSignExtensionDilog)
-                str += string.Format("GSSILENT=TRUE;");
+                initString += string.Format("GSSILENT=TRUE;");
             if (!string.IsNullOrEmpty(GraphSignExtensionInitialImageFile))
                 if (System.IO.File.Exists(GraphSignExtensionInitialImageFile))
-                    str += string.Format("GSIMAGE=\"{0}\";", GraphSignExtensionInitialImageFile);
-            str += string.Format("CLIENT_ID=\"{0}\";", clientId);
-            return str;
+                    initString += string.Format("GSIMAGE=\"{0}\";", GraphSignExtensionInitialImageFile);
+            initString += string.Format("CLIENT_ID=\"{0}\";", clientId);
+            return initString;
         }
 
         public virtual string GetTempFileName()

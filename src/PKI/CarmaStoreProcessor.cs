@@ -37,12 +37,12 @@ public class CarmaStoreProcessor : CarmaContextObject{
     public HashSet<CarmaX509Store> GetCurrentStores()
     {
         var storeSet = new HashSet<CarmaX509Store>();
-        var storeNames = context.CarmaClient.CurrentStores;
-        foreach (var storeName in storeNames)
+        var currentStores = context.CarmaClient.CurrentStores;
+        foreach (var storeAddress in currentStores)
         {
             // The client returns the location as a string code, which is mapped through
             // GetLocationFromString; an unknown code becomes CarmaStoreLocation.None.
-            storeSet.Add(new CarmaX509Store(storeName.name, storeName.address, CarmaX509Store.GetLocationFromString(storeName.location), context)); 
+            storeSet.Add(new CarmaX509Store(storeAddress.name, storeAddress.address, CarmaX509Store.GetLocationFromString(storeAddress.location), context)); 
         }
         return storeSet;
     }
@@ -53,11 +53,11 @@ public class CarmaStoreProcessor : CarmaContextObject{
         // existing ones too, as Select does.
         var storeArray = new Client.CarmaStoreNameAddress[storeSet.Count];
         for (var i = 0; i < storeSet.Count; i++){
-            var st = storeSet.ToList()[i];
+            var store = storeSet.ToList()[i];
             storeArray[i] = new Client.CarmaStoreNameAddress{
-                                    location = CarmaX509Store.GetStringFromLocation(st.StoreLocation),
-                                    name = st.StoreName,
-                                    address = st.StoreAddress
+                                    location = CarmaX509Store.GetStringFromLocation(store.StoreLocation),
+                                    name = store.StoreName,
+                                    address = store.StoreAddress
                             };
         }
         context.CarmaClient.SetStores(storeArray);

@@ -395,9 +395,9 @@ public class CarmaX509Certificate: CarmaContextObject, IDisposable
     /// </summary>
     public CarmaX509Certificate(Stream certificateStream, string password = null, CarmaX509Store store = null, CarmaCryptoServiceContext cryptoContext = null) : this(store, cryptoContext)
     {
-        var fileData = Utils.ReadAllBytes(certificateStream);
-        m_rawData = fileData;
-        _LoadCertificate(fileData, password);
+        var certificateData = Utils.ReadAllBytes(certificateStream);
+        m_rawData = certificateData;
+        _LoadCertificate(certificateData, password);
         m_store = new CarmaX509Store("CARMATempStore", string.Empty, CarmaStoreLocation.None, cryptoContext);
     }
 
@@ -483,10 +483,10 @@ public class CarmaX509Certificate: CarmaContextObject, IDisposable
         m_certInfo = certInfo;
     }
 
-    private void _AddExtensionsToCollection(object certExtensionsDict)
+    private void _AddExtensionsToCollection(Client.CertExtension[] certExtensions)
     {
         m_extensionCollection = new X509ExtensionCollection();
-        foreach (var extension in (Client.CertExtension[])certExtensionsDict)
+        foreach (var extension in certExtensions)
             m_extensionCollection.Add(new X509Extension(extension.OidValue, extension.RawData, false));
     }
 

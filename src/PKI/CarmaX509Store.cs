@@ -158,11 +158,11 @@ public class CarmaX509Store : CarmaContextObject, IDisposable
         storeLocation.ToString();
         // Reads the DescriptionAttribute on the enum member; a member without one throws
         // CarmaServiceException.
-        var describ = storeLocation.GetType().GetField(storeLocation.ToString())
+        var descriptionAttributes = storeLocation.GetType().GetField(storeLocation.ToString())
                                              .GetCustomAttributes(typeof(DescriptionAttribute), false);
-        if (describ.Length == 0) throw new CarmaServiceException("Не удалось получить имя расположения хранилища");
+        if (descriptionAttributes.Length == 0) throw new CarmaServiceException("Не удалось получить имя расположения хранилища");
 
-        return ((DescriptionAttribute)describ[0]).Description;
+        return ((DescriptionAttribute)descriptionAttributes[0]).Description;
     }
 
     public static CarmaStoreLocation GetLocationFromString(string strLocation)

@@ -40,7 +40,7 @@ public static class CarmaCryptoManager{
             case "http://www.w3.org/2001/10/xml-exc-c14n#WithComments":
                 return new XmlDsigExcC14NTransform(true);
 
-            case "urn://smev-gov-ru/xmldsig/transform":
+            case XmlDsigSmevGovRuTransform.AlgorithmUri:
                 return new XmlDsigSmevGovRuTransform();
 
             case "http://www.w3.org/2000/09/xmldsig#enveloped-signature":

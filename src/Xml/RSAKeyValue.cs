@@ -113,11 +113,11 @@ namespace Briraria.Carma.Cryptography.Xml
             // The query looks for an RSAKeyValue child of element, so element must be the KeyValue
             // wrapper that GetXml produces, not RSAKeyValue itself. If none is found, the held
             // parameters stay unchanged.
-            XmlNodeList keyValue = element.SelectNodes("ds:RSAKeyValue", nsManager);
-            if (keyValue.Count > 0)
+            XmlNodeList rsaKeyValues = element.SelectNodes("ds:RSAKeyValue", nsManager);
+            if (rsaKeyValues.Count > 0)
             {
-                XmlNodeList modulus = keyValue[0].SelectNodes("ds:Modulus", nsManager);
-                XmlNodeList exponent = keyValue[0].SelectNodes("ds:Exponent", nsManager);
+                XmlNodeList modulus = rsaKeyValues[0].SelectNodes("ds:Modulus", nsManager);
+                XmlNodeList exponent = rsaKeyValues[0].SelectNodes("ds:Exponent", nsManager);
 
                 // Replacing the struct drops any earlier values before the new Base64 text is
                 // decoded. Only the first Modulus and the first Exponent are read.
