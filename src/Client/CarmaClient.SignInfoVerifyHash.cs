@@ -28,9 +28,9 @@ namespace Briraria.Carma.Cryptography.Client
             else
                 dynObj.isAttached = true;
 
-            dynamic rawData = this.RequestJsonBinStreamOutputData(dynObj, data);
+            dynamic response = this.RequestJsonBinStreamOutputData(dynObj, data);
 
-            object[] signInfos = JsonSerializer.Deserialize<object[]>(rawData.GetProperty("signInfo").GetRawText());
+            object[] signInfos = JsonSerializer.Deserialize<object[]>(response.GetProperty("signInfo").GetRawText());
 
             return signInfos.Select(p => SignInfo.ParseDictionary(((JsonElement)p).ToDictionaryRecursive())).ToArray();
         }
@@ -49,9 +49,9 @@ namespace Briraria.Carma.Cryptography.Client
             else
                 dynObj.isAttached = true;
 
-            var rawData = await this.RequestJsonBinStreamOutputDataAsync(dynObj, data, token);
+            var response = await this.RequestJsonBinStreamOutputDataAsync(dynObj, data, token);
 
-            var json = rawData.GetProperty("signInfo").GetRawText();
+            var json = response.GetProperty("signInfo").GetRawText();
 
             object[] signInfos = JsonSerializer.Deserialize<object[]>(json);
 
@@ -99,9 +99,9 @@ namespace Briraria.Carma.Cryptography.Client
             dynObj.isAttached = (signature == null || signature.Length == 0);
             dynObj.needExtraction = false;
 
-            dynamic rawData = RequestJsonBinStreamOutputData(dynObj, data);
+            dynamic response = RequestJsonBinStreamOutputData(dynObj, data);
 
-            return VerifyResult.ParseDictionary(((JsonElement)rawData.GetProperty("verifyResult")).ToDictionaryRecursive());
+            return VerifyResult.ParseDictionary(((JsonElement)response.GetProperty("verifyResult")).ToDictionaryRecursive());
         }
 
         #endregion

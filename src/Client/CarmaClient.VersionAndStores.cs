@@ -15,9 +15,9 @@ public partial class CarmaClient : CarmaClientBase
             await using var req = CarmaRequest.CarmaRequest.Create(_url, _accessToken);
             req.Method = "GET";
 
-            using var timeOutReq = new CancellationTokenSource(TimeSpan.FromMilliseconds(PingRequestTimeoutMs));
+            using var timeout = new CancellationTokenSource(TimeSpan.FromMilliseconds(PingRequestTimeoutMs));
 
-            await using var responseStream = await req.GetResponseStreamAsync(timeOutReq.Token).ConfigureAwait(false);
+            await using var responseStream = await req.GetResponseStreamAsync(timeout.Token).ConfigureAwait(false);
             using var streamReader = new StreamReader(responseStream);
 
             dynamic result = JsonSerializer.Deserialize<dynamic>(await streamReader.ReadToEndAsync(token).ConfigureAwait(false));
