@@ -155,7 +155,6 @@ public class CarmaX509Store : CarmaContextObject, IDisposable
 
     internal static string GetStringFromLocation(CarmaStoreLocation storeLocation)
     {
-        storeLocation.ToString();
         // Reads the DescriptionAttribute on the enum member; a member without one throws
         // CarmaServiceException.
         var descriptionAttributes = storeLocation.GetType().GetField(storeLocation.ToString())
